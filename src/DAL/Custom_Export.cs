@@ -1,0 +1,125 @@
+using Microsoft.Practices.Unity;
+using ValteMex.NPM.BusinessLayer.DAL;
+using ValteMex.NPM.Common.Logging;
+using ValteMex.NPM.Common.Models;
+using ValteMex.NPM.SNMP;
+using ValteMex.NPM.Strings;
+using ValteMex.Orion.Common;
+using ValteMex.Orion.Core.BusinessLayer;
+using ValteMex.Orion.Core.BusinessLayer.Jobs;
+using ValteMex.Orion.Core.Common;
+using ValteMex.Orion.Core.Common.Caching;
+using ValteMex.Orion.Core.Common.Configuration;
+using ValteMex.Orion.Core.Common.InformationService;
+using ValteMex.Orion.Core.Common.Logging;
+using ValteMex.Orion.Core.Common.Machine;
+using ValteMex.Orion.Core.Common.Models;
+using ValteMex.Orion.Core.Common.Swis;
+using ValteMex.Orion.Core.Common.SwisDataObjectTypeConverters;
+using ValteMex.Orion.Core.Common.Trackers;
+using ValteMex.Orion.Core.DAL.LegacyFramework;
+using ValteMex.Orion.Core.Discovery;
+using ValteMex.Orion.Core.Jobs2;
+using ValteMex.Orion.Core.Models.Credentials;
+using ValteMex.Orion.Core.Models.Discovery;
+using ValteMex.Orion.DAL.Legacy;
+using ValteMex.SNMP;
+using ValteMex.Orion.Core.Common.InformationService.Query;
+using ValteMex.Orion.Discovery.Contract.DiscoveryPlugin;
+using ValteMex.Orion.Discovery.Framework.Pluggability;
+using ValteMex.NPM.Common.Credentials;
+using ValteMex.NPM.Common;
+using System.ServiceModel;
+using ValteMex.JobEngine.Contract2;
+using ValteMex.Logging;
+using ValteMex.NPM.Jobs;
+
+namespace ValteMex.NPM.BusinessLayer.DAL
+{
+    /// <summary>
+    /// Instance wrapper that forwards each call to the static SqlHelper, so callers can take an
+    /// ISqlHelper and tests can substitute it.
+    /// </summary>
+    public class SqlHelperStub : ISqlHelper
+    {
+            
+        public System.Data.IDataReader ExecuteReader(System.Data.SqlClient.SqlCommand command)
+        {
+            return SqlHelper.ExecuteReader(command);
+        }
+
+        public System.Data.SqlClient.SqlCommand GetTextCommand(string sql)
+        {
+            return SqlHelper.GetTextCommand(sql);
+        }
+
+        public int ExecuteNonQuery(System.Data.SqlClient.SqlCommand command)
+        {
+            return SqlHelper.ExecuteNonQuery(command);
+        }
+
+        public System.Data.DataTable ExecuteDataTable(System.Data.SqlClient.SqlCommand command)
+        {
+            return SqlHelper.ExecuteDataTable(command);
+        }
+
+        public object ExecuteScalar(System.Data.SqlClient.SqlCommand command)
+        {
+            return SqlHelper.ExecuteScalar(command);
+        }
+
+        public System.Data.SqlClient.SqlCommand GetStoredProcCommand(string p)
+        {
+            return SqlHelper.GetStoredProcCommand(p);
+        }
+
+        public System.Data.DataSet ExecuteDataSet(System.Data.SqlClient.SqlCommand command)
+        {
+            return SqlHelper.ExecuteDataSet(command);
+        }
+
+        /// <summary>
+        /// Runs on the caller's connection and transaction; committing or rolling back stays with
+        /// the caller.
+        /// </summary>
+        public void ExecuteNonQuery(System.Data.SqlClient.SqlCommand command, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+        {
+            SqlHelper.ExecuteNonQuery(command, connection, transaction);
+        }
+
+        /// <summary>
+        /// Same as the overload below, but enlisted in the caller's connection and transaction.
+        /// </summary>
+        public void ExecuteBulkCopy(string p, System.Data.DataTable table, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+        {
+            SqlHelper.ExecuteBulkCopy(p, table, connection, transaction);
+        }
+
+        public void ExecuteBulkCopy(string p, System.Data.DataTable table)
+        {
+            SqlHelper.ExecuteBulkCopy(p, table);
+        }
+
+        public bool ExecuteExists(string sqlCommandText)
+        {
+            return SqlHelper.ExecuteExists(sqlCommandText);
+        }
+
+        public bool ExecuteExistsParams(string sqlCommandText, params System.Data.SqlClient.SqlParameter[] parameters)
+        {
+            return SqlHelper.ExecuteExistsParams(sqlCommandText, parameters);
+        }
+    }
+
+    /// <summary>
+    /// Instance wrapper over the static JobEngineDAL.GetEngine, so engine lookups can be
+    /// substituted through IJobEngineDAL.
+    /// </summary>
+    public class JobEngineDALStub : IJobEngineDAL
+    {
+        public JobEngineInfo GetEngine(int p)
+        {
+            return JobEngineDAL.GetEngine(p);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValteMex.NPM.BusinessLayer
+{
+    /// <summary>
+    /// Begins watching scheduled jobs.
+    /// </summary>
+    public interface IScheduledJobWatcher
+    {
+        void Start();
+    }
+}
