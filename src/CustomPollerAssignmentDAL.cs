@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.InformationService.Contract2;
 using ValteMex.Logging;
 using ValteMex.NPM.BusinessLayer.DAL;

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.Logging;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Models;

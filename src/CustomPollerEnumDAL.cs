@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using ValteMex.NPM.Common.Models;
 using ValteMex.NPM.BusinessLayer.DAL;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace ValteMex.NPM.BusinessLayer
 {

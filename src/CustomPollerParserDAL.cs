@@ -1,6 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Models;
 

@@ -3,7 +3,7 @@ using System;
 using ValteMex.Orion.Core.Common;
 using System.Net;
 using ValteMex.NPM.Common.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.Orion.Core.Jobs2;
 
 

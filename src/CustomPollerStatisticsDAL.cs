@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Data;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.Logging;
 
 namespace ValteMex.NPM.BusinessLayer

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Data.SqlClient;
 using ValteMex.Orion.Core.Common;
 using System.Text;

@@ -3,7 +3,7 @@ using ValteMex.Orion.Core.BusinessLayer;
 using ValteMex.Orion.Core.Common.Models;
 using ValteMex.NPM.Common.Models;
 using ValteMex.Logging;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.NPM.BusinessLayer.DAL;
 
 namespace ValteMex.NPM.BusinessLayer

@@ -1,4 +1,5 @@
 using System;
+using Unity;
 using System.Collections.Generic;
 using System.Linq;
 using ValteMex.NPM.Common;
@@ -34,7 +35,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// <summary>
         ///
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public ICustomPollerStatusDAL CustomPollerStatusDAL
         {
             get { return customPollerStatusDAL; }
@@ -45,7 +46,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// <summary>
         ///
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public ICustomPollerLabelDAL CustomPollerLabelDAL
         {
             get { return customPollerLabelDAL; }
@@ -56,7 +57,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// <summary>
         ///
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public ICustomPollerAssignmentDAL CustomPollerAssignmentDAL
         {
             get { return customPollerAssignmentDAL; }
@@ -67,7 +68,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// <summary>
         ///
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public IInterfaceDAL InterfaceDAL
         {
             get { return interfaceDAL; }

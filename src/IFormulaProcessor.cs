@@ -3,7 +3,7 @@ using ValteMex.NPM.Common;
 using ValteMex.Orion.Core.Common.Models;
 using ValteMex.Orion.MacroProcessor;
 using ValteMex.NPM.BusinessLayer.DAL;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace ValteMex.NPM.BusinessLayer
 {
@@ -16,14 +16,14 @@ namespace ValteMex.NPM.BusinessLayer
         /// 
         /// </summary>
         /// <returns></returns>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         ICustomPollerStatusDAL CustomPollerStatusDAL { get; set; }
 
         /// <summary>
         /// 
         /// </summary>
         /// <returns></returns>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         ICustomPollerLabelDAL CustomPollerLabelDAL { get; set; }
 
 
@@ -32,13 +32,13 @@ namespace ValteMex.NPM.BusinessLayer
         /// 
         /// </summary>
         /// <returns></returns>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         ICustomPollerAssignmentDAL CustomPollerAssignmentDAL { get; set; }
 
         /// <summary>
         /// Dependency property for getting and setting the interface DAL.
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         IInterfaceDAL InterfaceDAL { get; set; }
 
 

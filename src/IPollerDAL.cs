@@ -7,7 +7,7 @@ using ValteMex.Orion.Common;
 namespace ValteMex.NPM.BusinessLayer
 {
     using ValteMex.Orion.Core.Common.Models;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Interface contract for implementors of the IPollerDAL interface.

@@ -3,7 +3,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using ValteMex.Logging;
 using ValteMex.NPM.BusinessLayer.DAL;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.Orion.Core.Common.Models;
 using ValteMex.NPM.Common.Enums;
 

@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.ServiceModel;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using ValteMex.InformationService.Contract2;
 using ValteMex.InformationService.Contract2.PubSub;

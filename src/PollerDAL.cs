@@ -8,7 +8,7 @@ using System.Data.SqlClient;
 
 namespace ValteMex.NPM.BusinessLayer
 {
-    using Microsoft.Practices.Unity;
+    using Unity;
     using global::ValteMex.Orion.Core.Common.Models;
     using global::ValteMex.Orion.Core.Common.DALs;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ValteMex.Orion.Core.BusinessLayer;
 using ValteMex.Orion.Core.Common;
 using ValteMex.Orion.Core.Common.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.JobEngine;
 using ValteMex.JobEngine.Contract;
 using ValteMex.NPM.Common.Models;

@@ -1,4 +1,5 @@
 using System;
+using Unity;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
@@ -36,7 +37,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// Unity injects this when the factory is resolved from the container; a factory created
         /// directly leaves it null and the schedule and delete methods then fail.
         /// </summary>
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public ICustomPollerAssignmentDAL CustomPollerAssignmentDAL
         {
             get { return customPollerAssignmentDAL; }

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Logging;
 using ValteMex.NPM.Common.Models;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using Microsoft.Practices.Unity;
+using Unity;
 using ValteMex.Logging;
 using ValteMex.NPM.Common.Models;
 using ValteMex.Orion.Core.Common;
