@@ -9,9 +9,9 @@ using ValteMex.Logging;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.NPM.Common.Models;
 using ValteMex.NPM.Strings;
-using ValteMex.NPM.BusinessLayer.Limitations;
 using ValteMex.Orion.Core.Common;
 using ValteMex.Orion.Core.Common.Models;
+using Interface = ValteMex.Orion.Core.Common.Models.Interface;
 
 namespace ValteMex.NPM.BusinessLayer
 {

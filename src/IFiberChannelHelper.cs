@@ -1,5 +1,4 @@
 using ValteMex.NPM.BusinessLayer.DAL;
-using ValteMex.NPM.Ucs;
 
 namespace ValteMex.NPM.BusinessLayer
 {

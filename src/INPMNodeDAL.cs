@@ -1,4 +1,3 @@
-using ValteMex.Common;
 using ValteMex.NPM.BusinessLayer.DAL;
 using ValteMex.Orion.Core.Common.Models;
 

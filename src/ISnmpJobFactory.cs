@@ -11,6 +11,10 @@ namespace ValteMex.NPM.BusinessLayer
     {
         ICustomPollerAssignmentDAL CustomPollerAssignmentDAL { get; set; }
 
+        List<JobEngine.ScheduledJob> CreateSnmpJobsForNode(Node node, NPM.Common.Models.CustomPollerAssignments assignments, NPM.Common.Models.CustomPollers pollers);
+        List<JobEngine.ScheduledJob> CreateSnmpJobsForInterface(Interface _interface, Node node, NPM.Common.Models.CustomPollerAssignments assignments, NPM.Common.Models.CustomPollers pollers);
+        void ScheduleJobForNode(JobEngine.ScheduledJob job, int nodeId, bool executeImmediately);
+        void ScheduleJobForInterface(JobEngine.ScheduledJob job, int interfaceId, bool executeImmediately);
         void DeleteScheduledJobsForInterface(int interfaceId);
         void DeleteScheduledJobsForNode(int nodeId);
         void RemoveJob(Guid jobId);

@@ -7,7 +7,6 @@ using Unity;
 
 using ValteMex.InformationService.Contract2;
 using ValteMex.InformationService.Contract2.PubSub;
-using ValteMex.JobEngine.Contract;
 using ValteMex.Logging;
 using ValteMex.NPM.Common.Helpers;
 using ValteMex.NPM.Common.Models;

@@ -2,7 +2,6 @@ using System;
 using ValteMex.NPM.Common.Models;
 using ValteMex.Orion.Core.Jobs2;
 using Microsoft.VisualBasic;
-using ValteMex.Orion.Core.BusinessLayer.Dal;
 using ValteMex.Orion.Core.Common.Models;
 
 namespace ValteMex.NPM.BusinessLayer

@@ -1,4 +1,3 @@
-using ValteMex.NPM.Common.Extensions;
 using ValteMex.NPM.Common.Models;
 using System;
 using System.Collections.Generic;

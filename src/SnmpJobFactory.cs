@@ -9,19 +9,17 @@ using ValteMex.Logging;
 using ValteMex.NPM.BusinessLayer.Discovery;
 using ValteMex.NPM.Common.Discovery;
 using ValteMex.NPM.Common.Models;
-using ValteMex.NPM.DAL;
 using ValteMex.NPM.Jobs;
 using ValteMex.Orion.Common;
 using ValteMex.Orion.Core.BusinessLayer;
 using ValteMex.Orion.Core.BusinessLayer.Jobs;
 using ValteMex.Orion.Core.Common;
 using ValteMex.Orion.Core.Common.Models;
+using Interface = ValteMex.Orion.Core.Common.Models.Interface;
 using ValteMex.Orion.Core.Jobs2;
 using ValteMex.Orion.Core.Models.Discovery;
 using ValteMex.Orion.Discovery.Contract.DiscoveryPlugin;
 using ValteMex.Orion.Discovery.Framework.Pluggability;
-using ValteMex.NPM.Common.Models.Calm;
-using ValteMex.NPM.DAL.Calm;
 
 namespace ValteMex.NPM.BusinessLayer
 {
