@@ -1,4 +1,5 @@
 using System;
+using ValteMex.NPM.BusinessLayer;
 
 namespace ExampleHost
 {
@@ -9,7 +10,12 @@ namespace ExampleHost
     {
         private static void Main()
         {
-            Console.WriteLine("Example host");
+            var plugin = new NPMBusinessLayerPlugin();
+            plugin.Start();
+            Console.WriteLine("NPM business layer plug-in is running. Press Enter to stop.");
+            Console.ReadLine();
+            plugin.Stop();
+            Console.WriteLine("NPM business layer plug-in stopped.");
         }
     }
 }
