@@ -91,7 +91,10 @@ namespace ValteMex.NPM.BusinessLayer
                 .RegisterType<ISnmpJobFactory, SnmpJobFactory>()
                 .RegisterType<IScheduledJobWatcher, ScheduledJobWatcher>()
                 .RegisterType<IFiberChannelHelper, FiberChannelHelper>()
-                .RegisterType<INPMPollerHelper, NPMPollerHelper>();
+                .RegisterType<INPMPollerHelper, NPMPollerHelper>()
+                .RegisterType<IInterfaceDAL, InterfaceDAL>()
+                .RegisterType<ITimeUnitDAL, TimeUnitDAL>()
+                .RegisterType<IEventsDAL, EventsDAL>();
         }
     }
 }
