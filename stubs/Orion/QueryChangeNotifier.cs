@@ -118,9 +118,21 @@ namespace ValteMex.Orion.Core.Common
                 return;
             var args = new QueryChangedEventArgs(changed);
             if (FireEventsAsynchronously)
-                ThreadPool.QueueUserWorkItem(state => handler(this, args));
+                ThreadPool.QueueUserWorkItem(state => Raise(handler, args));
             else
+                Raise(handler, args);
+        }
+
+        private void Raise(EventHandler<QueryChangedEventArgs> handler, QueryChangedEventArgs args)
+        {
+            try
+            {
                 handler(this, args);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.WriteLine("Query change handler failed: " + ex, "ERROR");
+            }
         }
     }
 }
