@@ -37,6 +37,9 @@ namespace ValteMex.Orion.Core.Common.Models
         /// </summary>
         protected abstract TKey GetKey(T item);
 
+        /// <summary>
+        /// Adds the item; a key that is already there throws ArgumentException.
+        /// </summary>
         public void Add(TKey key, T item)
         {
             byKey.Add(key, item);
@@ -93,8 +96,12 @@ namespace ValteMex.Orion.Core.Common.Models
                 {
                     while (result.items.Count < max && reader.Read())
                     {
+                        // Every row is listed; a key's first row is the one found by the key.
                         T item = create(reader);
-                        result.Add(result.GetKey(item), item);
+                        TKey key = result.GetKey(item);
+                        if (!result.byKey.ContainsKey(key))
+                            result.byKey.Add(key, item);
+                        result.items.Add(item);
                     }
                 }
                 cmd.Parameters.Clear();
