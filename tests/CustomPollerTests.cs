@@ -174,6 +174,7 @@ namespace ValteMex.NPM.BusinessLayer.Tests
                 PollerRows.Assign(host, id, node);
             PollerRows.Assign(host, ifCounter, node, iface);
             PollerRows.Assign(host, ifTable, node, iface);
+            PollerRows.Assign(host, counter, other);
             Func<CustomPollers, Guid[]> mine = list => list.Where(p => p.UniqueName.StartsWith(n)).Select(p => p.CustomPollerID).ToArray();
 
             Assert.Equal(new[] { scalar, counter, table }, mine(dal.GetNodeCustomPollers(node)));
@@ -183,7 +184,7 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             Assert.Equal(new[] { counter }, mine(dal.GetNodeCounterCustomPollers(node)));
             Assert.Equal(new[] { ifCounter }, mine(dal.GetInterfaceCounterCustomPollers(iface)));
             Assert.Equal(new[] { counter, ifCounter }, mine(dal.GetNodeInterfaceCounterCustomPollers(node)));
-            Assert.Equal(new[] { counter, ifCounter }, mine(dal.GetSummaryCounterCustomPollers()));
+            Assert.Equal(new[] { counter, counter, ifCounter }, mine(dal.GetSummaryCounterCustomPollers()));
             Assert.Equal(new[] { table, ifTable }, mine(dal.GetNodeTabularCustomPollers(node)));
             Assert.Equal(new[] { ifTable }, mine(dal.GetInterfaceTabularCustomPollers(iface)));
             Assert.Equal(new[] { table, ifTable }, mine(dal.GetSummaryTabularCustomPollers()));
