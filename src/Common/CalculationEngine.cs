@@ -59,7 +59,7 @@ namespace ValteMex.NPM.Common
 
         /// <summary>
         /// Evaluates the formula, taking each parameter's value from the resolver, and returns
-        /// the result in the invariant culture.
+        /// the result in the current culture, in which FormulaProcessor reads it back.
         /// </summary>
         public string Evaluate(string formula, ParameterResolverDelegate resolver)
         {
@@ -73,7 +73,7 @@ namespace ValteMex.NPM.Common
                 throw Error("Unexpected '" + text[pos] + "'");
             if (double.IsNaN(result) || double.IsInfinity(result))
                 throw new CalculationEngineException("The formula's result is not a number (division by zero?).");
-            return result.ToString(CultureInfo.InvariantCulture);
+            return result.ToString(CultureInfo.CurrentCulture);
         }
 
         /// <summary>
