@@ -38,10 +38,13 @@ namespace ValteMex.NPM.BusinessLayer
 
         public void DeleteNPMNode(Node node)
         {
+            DeleteNPMNode(node.ID);
         }
 
         public void DeleteNPMNodes(int[] nodeIds)
         {
+            foreach (int nodeId in nodeIds)
+                DeleteNPMNode(nodeId);
         }
 
         public Node GetNPMNodeWithOptions(int nodeID, bool includeInterfaces, bool includeVolumes)

@@ -571,12 +571,15 @@ WHERE ch.ID=@ID";
                     case "ParentID":
                         result.ParentID = DatabaseFunctions.GetLong(reader, i);
                         break;
-                    // Only an InvalidCastException from reading the column is caught. In that case
-                    // the parent type falls back to Other and the row is still returned.
+                    // A value that is not a UcsParentType, or one that cannot be read, throws
+                    // InvalidCastException; then the parent type falls back to Other and the row is
+                    // still returned.
                     case "ParentType":
                         try
                         {
                             result.ParentType = (UcsParentType) DatabaseFunctions.GetInt32(reader, i);
+                            if (!Enum.IsDefined(typeof(UcsParentType), result.ParentType))
+                                throw new InvalidCastException("Not a UcsParentType: " + (int)result.ParentType);
                         }
                         catch (InvalidCastException ex)
                         {
@@ -769,7 +772,7 @@ IF (@@rowcount = 0)
                         result.Port = DatabaseFunctions.GetInt32(reader, i);
                         break;
                     case "CredentialID":
-                        result.CredentialID = DatabaseFunctions.GetInt32(reader, i);
+                        result.CredentialID = DatabaseFunctions.GetNullableInt32(reader, i);
                         break;
                     case "Name":
                         result.Name = DatabaseFunctions.GetString(reader, i);
@@ -862,6 +865,8 @@ IF (@@rowcount = 0)
                         try
                         {
                             result.ParentType = (UcsParentType) DatabaseFunctions.GetInt32(reader, i);
+                            if (!Enum.IsDefined(typeof(UcsParentType), result.ParentType))
+                                throw new InvalidCastException("Not a UcsParentType: " + (int)result.ParentType);
                         }
                         catch (InvalidCastException ex)
                         {
