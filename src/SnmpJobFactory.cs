@@ -78,9 +78,9 @@ namespace ValteMex.NPM.BusinessLayer
             Dictionary<int, List<SnmpRequest>> requestGroups = new Dictionary<int, List<SnmpRequest>>();
             foreach (var assignment in assignments)
             {
-                // Assignments for other nodes are skipped, so the full assignment list can be
-                // passed in.
-                if (assignment.NodeID == node.Id)
+                // Assignments for other nodes and for the node's interfaces are skipped, so the
+                // full assignment list can be passed in.
+                if (assignment.NodeID == node.Id && assignment.InterfaceID == 0)
                 {
                     CustomPoller poller = pollers.FindByID(assignment.CustomPollerID);
                     // Assignments whose poller is missing or disabled add no request; if none

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Data.SqlTypes;
 using ValteMex.Orion.Common;
 
 namespace ValteMex.Orion.Core.Common.Models
@@ -114,8 +113,7 @@ namespace ValteMex.Orion.Core.Common.Models
 namespace ValteMex.Orion.Core.Common
 {
     /// <summary>
-    /// Prepares a model for writing: null strings become empty and dates before the database's
-    /// first date become that date.
+    /// Prepares a model for writing: its null strings become empty.
     /// </summary>
     public class DALHelper<T> where T : class
     {
@@ -127,8 +125,6 @@ namespace ValteMex.Orion.Core.Common
                     continue;
                 if (property.PropertyType == typeof(string) && property.GetValue(item) == null)
                     property.SetValue(item, string.Empty);
-                else if (property.PropertyType == typeof(DateTime) && (DateTime)property.GetValue(item) < SqlDateTime.MinValue.Value)
-                    property.SetValue(item, SqlDateTime.MinValue.Value);
             }
             return item;
         }
