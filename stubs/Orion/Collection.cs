@@ -26,11 +26,6 @@ namespace ValteMex.Orion.Core.Common.Models
             get { return items.Count; }
         }
 
-        public T this[TKey key]
-        {
-            get { return byKey[key]; }
-        }
-
         /// <summary>
         /// The key under which an element is stored when a query fills the collection.
         /// </summary>

@@ -139,7 +139,7 @@ namespace ValteMex.Orion.Core.BusinessLayer
                 {
                     if (!reader.Read())
                         throw new ArgumentOutOfRangeException("engineId", "Engine " + engineId + " does not exist");
-                    return new JobEngineInfo { EngineID = engineId, HostName = Convert.ToString(reader.GetValue(1)) };
+                    return new JobEngineInfo { HostName = Convert.ToString(reader.GetValue(1)) };
                 }
             }
         }

@@ -148,7 +148,6 @@ namespace ValteMex.Orion.Core.Common.Models
     /// </summary>
     public class JobEngineInfo
     {
-        public int EngineID { get; set; }
         public string HostName { get; set; }
     }
 

@@ -26,7 +26,7 @@ namespace ValteMex.Orion.Core.Common
     /// Runs SqlQuery every PollingInterval and raises OnQueryChanged with the ids of new or changed
     /// rows (all rows on the first run). The query must have an ID column.
     /// </summary>
-    public class QueryChangeNotifier : IDisposable
+    public class QueryChangeNotifier
     {
         private static readonly List<QueryChangeNotifier> running = new List<QueryChangeNotifier>();
         private readonly Dictionary<string, string> lastRows = new Dictionary<string, string>();
@@ -60,11 +60,6 @@ namespace ValteMex.Orion.Core.Common
                     timer.Dispose();
                 timer = null;
             }
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         /// <summary>
