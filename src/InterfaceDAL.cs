@@ -28,6 +28,9 @@ namespace ValteMex.NPM.BusinessLayer
         [Dependency]
         public ICustomPollerAssignmentDAL CustomPollerAssignmentDAL { get; set; }
 
+        [Dependency]
+        public ISnmpJobFactory SnmpJobFactory { get; set; }
+
         /// <summary>
         /// Sets the node's ChildStatus from its interfaces: Down when one is down, Warning when one
         /// is in any other state than up, shut down or unmanaged, Up otherwise, and Unknown for a
@@ -126,8 +129,8 @@ WHERE InterfaceID=@InterfaceID";
         }
 
         /// <summary>
-        /// Deletes the interface with its custom poller assignments and writes an Interface Removed
-        /// event; an unknown id does nothing.
+        /// Deletes the interface with its scheduled jobs and custom poller assignments and writes an
+        /// Interface Removed event; an unknown id does nothing.
         /// </summary>
         public void DeleteInterface(int _interfaceId)
         {
@@ -135,6 +138,7 @@ WHERE InterfaceID=@InterfaceID";
             if (deleted == null)
                 return;
 
+            SnmpJobFactory.DeleteScheduledJobsForInterface(_interfaceId);
             foreach (var assignment in CustomPollerAssignmentDAL.GetAssignmentsForInterface(_interfaceId))
                 CustomPollerAssignmentDAL.DeleteAssignment(assignment);
 

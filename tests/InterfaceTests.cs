@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ValteMex.JobEngine;
 using ValteMex.NPM.Common.Models;
 using ValteMex.Orion.Core.Common.Models;
 using Xunit;
@@ -49,6 +50,21 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             Assert.Null(dal.GetNpmInterface(id));
             Assert.Empty(assignments.GetAssignmentsForInterface(id));
             Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM Events WHERE NetObjectID=@id AND NetObjectType='I' AND EventType=12", "@id", id)));
+        }
+
+        [Fact]
+        public void DeleteAlsoRemovesTheInterfacesScheduledJobs()
+        {
+            int id = AddInterface(Db.AddNode("job-if-node"), 4);
+            var assignments = host.Resolve<ICustomPollerAssignmentDAL>();
+            host.Resolve<ISnmpJobFactory>().ScheduleJobForInterface(new ScheduledJob(new JobDescription(), TimeSpan.FromMinutes(5), "test", "0"), id, false);
+            Guid jobId = assignments.GetJobIDsForInterface(id).Single();
+
+            dal.DeleteInterface(id);
+
+            Assert.Empty(assignments.GetJobIDsForInterface(id));
+            using (var engine = JobScheduler.GetInstance())
+                Assert.Throws<ArgumentOutOfRangeException>(() => engine.RemoveJob(jobId));
         }
 
         [Fact]
