@@ -346,6 +346,40 @@ namespace ValteMex.NPM.BusinessLayer.Tests
         }
 
         [Fact]
+        public void RunningWatcherDropsTheJobOfADisabledPollerAndKeepsTheOthers()
+        {
+            int nodeId, iface;
+            CustomPoller every9;
+            host.Plugin.Stop();
+            try
+            {
+                nodeId = Db.AddNode("disable-node");
+                iface = AddInterface(nodeId, 5);
+                every9 = AddPoller("I", "Get", 9);
+                Assign(every9, nodeId, iface);
+                Assign(AddPoller("I", "Get", 60), nodeId, iface);
+                Assign(AddPoller("N", "Get", 5), nodeId);
+                foreach (ScheduledJob job in InterfaceJobs(iface))
+                    factory.ScheduleJobForInterface(job, iface, false);
+            }
+            finally
+            {
+                host.Plugin.Start();
+            }
+            Guid job9 = (Guid)Db.Scalar("SELECT JobID FROM InterfaceCustomPollerJobs WHERE InterfaceID=@id AND PollInterval=9", "@id", iface);
+            // The node's job shows that the watcher's first checks have run; the interface one
+            // only takes note of its rows.
+            Assert.True(WaitFor(() => assignments.GetJobIDsForNode(nodeId).Count == 1, 20));
+
+            pollers.UpdateCustomPollerEnabledField(every9.CustomPollerID, false);
+
+            Assert.True(WaitFor(() => assignments.GetJobIDsForInterface(iface).Count == 1, 75));
+            Assert.Equal(60, Convert.ToInt32(Db.Scalar("SELECT PollInterval FROM InterfaceCustomPollerJobs WHERE InterfaceID=@id", "@id", iface)));
+            Assert.True(IsScheduled(assignments.GetJobIDsForInterface(iface).Single()));
+            Assert.False(IsScheduled(job9));
+        }
+
+        [Fact]
         public void NpmPollerIsInsertedUpdatedAndReadByNodeTechnologyAndMachine()
         {
             var dal = host.Resolve<INPMPollerDAL>();

@@ -1,5 +1,5 @@
 // Stand-in for the platform's query change notifier: polls a query on the database through the
-// SQL Server stand-in and reports the ids of rows that are new or changed.
+// SQL Server stand-in and reports the ids of rows that are new, changed or gone.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,14 +17,14 @@ namespace ValteMex.Orion.Core.Common
         }
 
         /// <summary>
-        /// The ID column of the rows that are new or changed.
+        /// The ID column of the rows that are new, changed or no longer in the result.
         /// </summary>
         public List<string> ChangedKeys { get; private set; }
     }
 
     /// <summary>
-    /// Runs SqlQuery every PollingInterval and raises OnQueryChanged with the ids of new or changed
-    /// rows (all rows on the first run). The query must have an ID column.
+    /// Runs SqlQuery every PollingInterval and raises OnQueryChanged with the ids of new, changed
+    /// or gone rows (all rows on the first run). The query must have an ID column.
     /// </summary>
     public class QueryChangeNotifier
     {
@@ -95,6 +95,7 @@ namespace ValteMex.Orion.Core.Common
                 using (var cmd = SqlHelper.GetTextCommand(SqlQuery))
                     table = SqlHelper.ExecuteDataTable(cmd);
                 changed = new List<string>();
+                var gone = new HashSet<string>(lastRows.Keys);
                 foreach (DataRow row in table.Rows)
                 {
                     string key = Convert.ToString(row["ID"]);
@@ -103,6 +104,12 @@ namespace ValteMex.Orion.Core.Common
                     if (!lastRows.TryGetValue(key, out last) || last != values)
                         changed.Add(key);
                     lastRows[key] = values;
+                    gone.Remove(key);
+                }
+                foreach (string key in gone)
+                {
+                    changed.Add(key);
+                    lastRows.Remove(key);
                 }
                 if (changed.Count == 0 && !firstRun)
                     return;
