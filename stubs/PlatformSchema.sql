@@ -32,6 +32,13 @@ CREATE TABLE Nodes (
 )
 GO
 
+CREATE TABLE Volumes (
+    VolumeID int IDENTITY(1,1) PRIMARY KEY,
+    NodeID int NOT NULL,
+    Caption nvarchar(255)
+)
+GO
+
 CREATE TABLE Engines (
     EngineID int PRIMARY KEY,
     ServerName nvarchar(255) NOT NULL,

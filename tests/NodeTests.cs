@@ -50,8 +50,18 @@ namespace ValteMex.NPM.BusinessLayer.Tests
         public void NpmNodeIsReadWithOptionsAndAnUnknownIdThrows()
         {
             int nodeId = Db.AddNode("npm-node");
+            foreach (int index in new[] { 1, 2, 3 })
+                host.Resolve<IInterfaceDAL>().CreateNewInterface(new Interface { NodeID = nodeId, InterfaceIndex = index, Caption = "port" + index });
+            Row.Add("Volumes", "NodeID, Caption", nodeId, "C:");
+            Row.Add("Volumes", "NodeID, Caption", Db.AddNode("other-node"), "D:");
 
-            Assert.Equal("npm-node", nodes.GetNPMNodeWithOptions(nodeId, true, false).Name);
+            var withInterfaces = nodes.GetNPMNodeWithOptions(nodeId, true, false);
+            var withVolumes = nodes.GetNPMNodeWithOptions(nodeId, false, true);
+            Assert.Equal("npm-node", withInterfaces.Name);
+            Assert.Equal(new[] { "port1", "port2", "port3" }, withInterfaces.Interfaces.Select(i => i.Caption).OrderBy(c => c));
+            Assert.Empty(withInterfaces.Volumes);
+            Assert.Equal(new[] { "C:" }, withVolumes.Volumes.Select(v => v.Caption));
+            Assert.Empty(withVolumes.Interfaces);
             Assert.Throws<ArgumentOutOfRangeException>(() => nodes.GetNPMNodeWithOptions(int.MaxValue, false, false));
         }
 

@@ -121,6 +121,23 @@ namespace ValteMex.NPM.BusinessLayer.Tests
         }
 
         [Fact]
+        public void TopXXWithALimitationListsOnlyItsNodes()
+        {
+            CustomPoller poller = Pollers.Create("top-limited", CustomPollerType.RATE);
+            foreach (string caption in new[] { "limit-a", "limit-b", "limit-c" })
+            {
+                int nodeId = PollerRows.Node(caption);
+                status.RecordScalarStatus(Pollers.Assign(poller, nodeId), T0, 1, null, 1, "1", false);
+                if (caption != "limit-b")
+                    Db.Scalar("INSERT INTO Limitations (LimitationID, NodeID) VALUES (5, @n)", "@n", nodeId);
+            }
+
+            DataTable top = dal.GetCustomPollerTopXXResourceData(10, CustomPollerType.RATE, poller.CustomPollerID, "desc", new List<int> { 5 });
+
+            Assert.Equal(new[] { "limit-a", "limit-c" }, Column(top, "NodeCaption").Select(Convert.ToString).OrderBy(c => c));
+        }
+
+        [Fact]
         public void StatusSummaryListsEveryAssignmentByCaptionWithItsCurrentValue()
         {
             CustomPoller states = Pollers.Create("summary-s", CustomPollerType.STATUS, prefix: "I");

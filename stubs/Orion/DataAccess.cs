@@ -17,11 +17,12 @@ namespace ValteMex.Orion.Core.Common
     public static class NodeDAL
     {
         /// <summary>
-        /// Builds a node from the current row; getObjects (interfaces, volumes) are not loaded here.
+        /// Builds a node from the current row, with its interfaces when getObjects[0] is true and its
+        /// volumes when getObjects[1] is true.
         /// </summary>
         public static Node CreateNode(IDataReader reader, params bool[] getObjects)
         {
-            return new Node
+            var node = new Node
             {
                 Id = Convert.ToInt32(Field(reader, "NodeID") ?? 0),
                 Name = Convert.ToString(Field(reader, "Caption")),
@@ -41,6 +42,35 @@ namespace ValteMex.Orion.Core.Common
                     SNMPv3PrivMethod = Convert.ToString(Field(reader, "SNMPV3PrivMethod")),
                     SNMPv3PrivPassword = Convert.ToString(Field(reader, "SNMPV3PrivKey"))
                 }
+            };
+            var nodeId = new SqlParameter("@NodeID", node.Id);
+            if (getObjects.Length > 0 && getObjects[0])
+                node.Interfaces = Interfaces.FillCollection<Interfaces>(CreateInterface, "SELECT * FROM Interfaces WHERE NodeID=@NodeID", nodeId);
+            if (getObjects.Length > 1 && getObjects[1])
+                node.Volumes = Volumes.FillCollection<Volumes>(r => new Volume
+                {
+                    VolumeID = Convert.ToInt32(Field(r, "VolumeID")),
+                    NodeID = node.Id,
+                    Caption = Convert.ToString(Field(r, "Caption"))
+                }, "SELECT VolumeID, Caption FROM Volumes WHERE NodeID=@NodeID", nodeId);
+            return node;
+        }
+
+        private static Interface CreateInterface(IDataReader reader)
+        {
+            return new Interface
+            {
+                InterfaceID = Convert.ToInt32(Field(reader, "InterfaceID")),
+                NodeID = Convert.ToInt32(Field(reader, "NodeID")),
+                InterfaceIndex = Convert.ToInt32(Field(reader, "InterfaceIndex") ?? 0),
+                InterfaceName = Convert.ToString(Field(reader, "InterfaceName")),
+                Caption = Convert.ToString(Field(reader, "Caption")),
+                InterfaceType = Convert.ToInt32(Field(reader, "InterfaceType") ?? 0),
+                InterfaceSubType = Convert.ToInt32(Field(reader, "InterfaceSubType") ?? 0),
+                Status = Convert.ToInt32(Field(reader, "Status") ?? 0),
+                UnManaged = Convert.ToBoolean(Field(reader, "UnManaged") ?? false),
+                PollInterval = Convert.ToInt32(Field(reader, "PollInterval") ?? 0),
+                StatCollection = Convert.ToInt32(Field(reader, "StatCollection") ?? 0)
             };
         }
 
@@ -98,7 +128,7 @@ namespace ValteMex.Orion.Core.Common
     /// </summary>
     public static class Limitation
     {
-        private static readonly Regex NodesTable = new Regex(@"\b(FROM|JOIN)\s+(dbo\.)?\[?Nodes\]?(?=\s)", RegexOptions.IgnoreCase);
+        private static readonly Regex NodesTable = new Regex(@"\b(?:(?:LEFT|RIGHT|FULL)\s+(?:OUTER\s+)?)?(FROM|JOIN)\s+(dbo\.)?\[?Nodes\]?(?=\s)", RegexOptions.IgnoreCase);
 
         public static string LimitSQL(string sql)
         {
@@ -107,7 +137,8 @@ namespace ValteMex.Orion.Core.Common
 
         /// <summary>
         /// Without limitation ids the SQL is returned unchanged; otherwise each use of the Nodes
-        /// table is replaced by the nodes listed for those ids in Limitations.
+        /// table is replaced by the nodes listed for those ids in Limitations, and an outer join of
+        /// Nodes becomes an inner one, so that only the rows of those nodes stay.
         /// </summary>
         public static string LimitSQL(string sql, List<int> limitationIDs)
         {

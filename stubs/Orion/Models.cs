@@ -1,4 +1,4 @@
-// Stand-in for the platform's common models: nodes, interfaces, pollers, engines, web resources
+// Stand-in for the platform's common models: nodes, interfaces, volumes, pollers, engines, web resources
 // and SNMP credentials, with only the members this plug-in uses.
 using System;
 
@@ -74,6 +74,8 @@ namespace ValteMex.Orion.Core.Common.Models
         public TimeSpan StatCollection { get; set; }
         public string SysObjectID { get; set; }
         public SnmpCredentials ReadOnlyCredentials { get; set; }
+        public Interfaces Interfaces { get; set; } = new Interfaces();
+        public Volumes Volumes { get; set; } = new Volumes();
     }
 
     public class Nodes : Collection<int, Node>
@@ -115,6 +117,24 @@ namespace ValteMex.Orion.Core.Common.Models
         protected override int GetKey(Interface item)
         {
             return item.InterfaceID;
+        }
+    }
+
+    /// <summary>
+    /// A volume (disk or memory) of a node.
+    /// </summary>
+    public class Volume
+    {
+        public int VolumeID { get; set; }
+        public int NodeID { get; set; }
+        public string Caption { get; set; }
+    }
+
+    public class Volumes : Collection<int, Volume>
+    {
+        protected override int GetKey(Volume item)
+        {
+            return item.VolumeID;
         }
     }
 
