@@ -143,8 +143,8 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             CustomPoller s = Pollers.Create("s", CustomPollerType.STATUS);
             CustomPoller f = Pollers.Create("per-row", CustomPollerType.Transform,
                 formula: string.Format("{{{0}}} * {{{1}}} + sum({{{2}}}) / 100 + max({{{0}}})", t.UniqueName, s.UniqueName, c.UniqueName));
-            // A counter's first readings: their numbers are the totals, with no rate yet.
-            var counters = Result(c, new CustomPollerStatistic(Now, 0f, 100f) { RowID = "1" }, new CustomPollerStatistic(Now, 0f, 300f) { RowID = "2" });
+            // Counter readings after the first poll: each row's change, beside the counter's total.
+            var counters = Result(c, new CustomPollerStatistic(Now, 0f, 9000000f, 100f, "100") { RowID = "1" }, new CustomPollerStatistic(Now, 0f, 1000000f, 300f, "300") { RowID = "2" });
             // A formula over a table that lacks row 2 fails as a whole; the other formula still runs.
             CustomPoller u = Pollers.Create("u", CustomPollerType.STATUS, "GetSubTree");
             CustomPoller g = Pollers.Create("gap", CustomPollerType.Transform, formula: "{" + t.UniqueName + "} + {" + u.UniqueName + "}");

@@ -5,7 +5,7 @@ namespace ValteMex.NPM.Common.Models
 {
     /// <summary>
     /// How a custom poller's values are treated. Only COUNTER, RATE, STATUS and FLAGS are stored
-    /// (as C, R, S and F); the other names are the roles those stored types play elsewhere.
+    /// (as C, R, S and F); Transform and Statistic are the roles FLAGS plays elsewhere.
     /// </summary>
     public enum CustomPollerType
     {
@@ -17,8 +17,9 @@ namespace ValteMex.NPM.Common.Models
         Transform = FLAGS,
         /// <summary>The poller whose statistic is calculated from a formula, stored as F.</summary>
         Statistic = FLAGS,
-        /// <summary>A poller whose reading is kept as its total, like a counter's.</summary>
-        Enum = COUNTER
+        /// <summary>A poller whose table rows count with their totals in formula column
+        /// functions; no stored type maps to it.</summary>
+        Enum
     }
 
     /// <summary>
