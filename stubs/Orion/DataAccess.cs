@@ -50,7 +50,6 @@ namespace ValteMex.Orion.Core.Common
                 node.Volumes = Volumes.FillCollection<Volumes>(r => new Volume
                 {
                     VolumeID = Convert.ToInt32(Field(r, "VolumeID")),
-                    NodeID = node.Id,
                     Caption = Convert.ToString(Field(r, "Caption"))
                 }, "SELECT VolumeID, Caption FROM Volumes WHERE NodeID=@NodeID", nodeId);
             return node;

@@ -126,7 +126,6 @@ namespace ValteMex.Orion.Core.Common.Models
     public class Volume
     {
         public int VolumeID { get; set; }
-        public int NodeID { get; set; }
         public string Caption { get; set; }
     }
 
