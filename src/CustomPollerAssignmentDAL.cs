@@ -124,6 +124,8 @@ namespace ValteMex.NPM.BusinessLayer
         /// </summary>
         public CustomPollerAssignments GetAssignmentsByAssignmentIDs(List<string> assignmentIDs)
         {
+            // An empty IN list is a syntax error in SQL Server.
+            if (assignmentIDs.Count == 0) return new CustomPollerAssignments();
             // The list position becomes the suffix. For the IDs a, b and c this gives @id0, @id1
             // and @id2 bound to those values.
             SqlParameter[] param = assignmentIDs.Select((x, index) => new SqlParameter("@id" + index, x)).ToArray();

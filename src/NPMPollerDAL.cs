@@ -164,8 +164,8 @@ namespace ValteMex.NPM.BusinessLayer
             cmd.Parameters.Add("@Technology", SqlDbType.NVarChar, 50).Value = System.Enum.GetName(typeof(NPMTechnology), poller.Technology);
             cmd.Parameters.Add("@JobID", SqlDbType.UniqueIdentifier).Value = poller.JobID;
             cmd.Parameters.Add("@Created", SqlDbType.DateTime).Value = poller.Created;
-            // Unlike UpdateNPMPoller, a MinValue LastPoll is sent as is rather than as NULL.
-            cmd.Parameters.Add("@LastPoll", SqlDbType.DateTime).Value = poller.LastPoll;
+            // As in UpdateNPMPoller, a MinValue LastPoll (never polled) is stored as NULL.
+            cmd.Parameters.Add("@LastPoll", SqlDbType.DateTime).Value = poller.LastPoll == DateTime.MinValue ? (object)DBNull.Value : poller.LastPoll;
             cmd.Parameters.Add("@State", SqlDbType.Int).Value = poller.State;
             SqlHelper.ExecuteNonQuery(cmd);
         }

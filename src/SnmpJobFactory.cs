@@ -412,8 +412,10 @@ namespace ValteMex.NPM.BusinessLayer
         /// <param name="executeImmediately">if set to <c>true</c> signifies the job should execute ASAP.</param>
         public void ScheduleJobForNode(JobEngine.ScheduledJob job, int nodeId, bool executeImmediately)
         {
-            // Guid.Empty comes back when adding fails and is stored as the job id all the same.
+            // Guid.Empty comes back when adding fails; it is not stored, so the node stays
+            // without a job.
             Guid jobID = SubmitScheduledJob(Guid.Empty, job, executeImmediately);
+            if (jobID == Guid.Empty) return;
             // The interval is the job's frequency in whole minutes, so a 5-minute job is recorded
             // under 5, matching the group key it was built from.
             int jobInterval = Convert.ToInt32(job.Frequency.TotalMinutes);
@@ -429,6 +431,7 @@ namespace ValteMex.NPM.BusinessLayer
         public void ScheduleJobForInterface(JobEngine.ScheduledJob job, int interfaceId, bool executeImmediately)
         {
             Guid jobID = SubmitScheduledJob(Guid.Empty, job, executeImmediately);
+            if (jobID == Guid.Empty) return;
             int jobInterval = Convert.ToInt32(job.Frequency.TotalMinutes);
             this.CustomPollerAssignmentDAL.SetJobIDForInterface(interfaceId, jobInterval, jobID);
         }
@@ -545,19 +548,18 @@ namespace ValteMex.NPM.BusinessLayer
 
             using (IJobSchedulerHelper jsBl = JobScheduler.GetInstance())
             {
-                try
+                // Each id has its own try block, so a failed removal does not stop the others.
+                foreach (Guid jobId in jobIds)
                 {
-                    // One try block surrounds the whole loop, so the first failure stops it and
-                    // the remaining ids are not removed.
-                    foreach (Guid jobId in jobIds)
+                    try
                     {
                         log.DebugFormat("Removing job {0}", jobId);
                         jsBl.RemoveJob(jobId);
                     }
-                }
-                catch (Exception)
-                {
-                    log.Debug("Unable to remove job from Job Engine");
+                    catch (Exception ex)
+                    {
+                        log.DebugFormat("Unable to remove job {0} from Job Engine. Exception: {1}", jobId, ex);
+                    }
                 }
             }
         }

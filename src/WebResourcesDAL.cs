@@ -81,12 +81,12 @@ namespace ValteMex.NPM.BusinessLayer
         public static void DeleteResourcesRelatedToPoller(Guid customPollerID)
         {
             // Resource IDs are collected first because the ResourceProperties rows used to find
-            // them are deleted in the last statement. UNIQUE keeps each ID once when both
-            // properties match.
+            // them are deleted in the last statement. DISTINCT keeps each ID once when both
+            // properties match, as the UNIQUE column requires.
             const string sql = @"DECLARE @tempTable TABLE (ResourceID int UNIQUE)
 
 INSERT INTO @tempTable (ResourceID)
-	SELECT ResourceID FROM ResourceProperties WHERE (PropertyName='CustomPollerID' OR PropertyName='Pollers') 
+	SELECT DISTINCT ResourceID FROM ResourceProperties WHERE (PropertyName='CustomPollerID' OR PropertyName='Pollers') 
 	AND PropertyValue like @CustomPollerID
 
 DELETE FROM Resources WHERE ResourceID in (SELECT ResourceID FROM @tempTable)

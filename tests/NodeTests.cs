@@ -202,13 +202,14 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             int byList = AddResource(-1, "r2", "Pollers", poller);
             int another = AddResource(-1, "r3", "CustomPollerID", other);
             int titled = AddResource(-1, "r4", "Title", poller);
+            int both = AddResource(-1, "r5", "CustomPollerID", poller, "Pollers", poller);
 
             Assert.Equal(new[] { poller, poller, null }, new[] { byId, byList, titled }.Select(WebResourcesDAL.GetPollerIDFromProperties));
 
             WebResourcesDAL.DeleteResourcesRelatedToPoller(new Guid(poller));
 
             Func<int, string> rows = id => Db.Scalar("SELECT COUNT(*) FROM Resources WHERE ResourceID=@r", "@r", id) + ":" + Db.Scalar("SELECT COUNT(*) FROM ResourceProperties WHERE ResourceID=@r", "@r", id);
-            Assert.Equal(new[] { "0:0", "0:0", "1:1", "1:1" }, new[] { byId, byList, another, titled }.Select(rows));
+            Assert.Equal(new[] { "0:0", "0:0", "1:1", "1:1", "0:0" }, new[] { byId, byList, another, titled, both }.Select(rows));
         }
     }
 }

@@ -244,7 +244,7 @@ namespace ValteMex.NPM.BusinessLayer.Tests
         }
 
         [Fact]
-        public void RemoveJobIgnoresAnUnknownIdAndRemoveJobsStopsAtIt()
+        public void RemoveJobIgnoresAnUnknownIdAndRemoveJobsGoesOnPastIt()
         {
             Guid first = AddJob(), second = AddJob(), third = AddJob();
 
@@ -253,7 +253,7 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             factory.RemoveJobs(new List<Guid> { second, first, third });
 
             Assert.False(IsScheduled(second));
-            Assert.True(IsScheduled(third));
+            Assert.False(IsScheduled(third));
         }
 
         // Passes every call on and records the schedule calls.
@@ -408,6 +408,10 @@ namespace ValteMex.NPM.BusinessLayer.Tests
             poller.LastPoll = DateTime.MinValue;
             dal.UpdateNPMPoller(poller);
             Assert.Equal(DBNull.Value, Db.Scalar("SELECT LastPoll FROM NPM_Pollers WHERE NodeID=@id", "@id", nodeId));
+
+            int never = Db.AddNode("npm-never-polled");
+            dal.InsertUpdateNPMPoller(new NPMPoller { NodeID = never, Technology = FibreChannel, Created = DateTime.Now, State = 1 });
+            Assert.Equal(DBNull.Value, Db.Scalar("SELECT LastPoll FROM NPM_Pollers WHERE NodeID=@id", "@id", never));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Data.SqlTypes;
 using System.Linq;
 using Mono.Data.Sqlite;
 
@@ -141,7 +142,7 @@ namespace ValteMex.Orion.Common
         private static List<DataTable> Run(SqlCommand command, TdsStandInListener.Session session, out int affected)
         {
             bool procedure = command.CommandType == CommandType.StoredProcedure;
-            var parameters = command.Parameters.Cast<SqlParameter>().Select(p => new KeyValuePair<string, object>(p.ParameterName, p.Value)).ToList();
+            var parameters = command.Parameters.Cast<SqlParameter>().Select(p => new KeyValuePair<string, object>(p.ParameterName, Value(p))).ToList();
             if (session != null)
             {
                 lock (session)
@@ -153,6 +154,16 @@ namespace ValteMex.Orion.Common
             {
                 return TSqlBatch.Run(connection, null, command.CommandText, procedure, parameters, out affected);
             }
+        }
+
+        /// <summary>
+        /// As SQL Server, refuses a datetime value outside 1753 to 9999 (SqlDateTime overflow).
+        /// </summary>
+        private static object Value(SqlParameter parameter)
+        {
+            if (parameter.SqlDbType == SqlDbType.DateTime && parameter.Value is DateTime)
+                new SqlDateTime((DateTime)parameter.Value);
+            return parameter.Value;
         }
 
         private static void BulkCopy(SqliteConnection connection, SqliteTransaction transaction, string tableName, DataTable table)
