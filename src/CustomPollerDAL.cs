@@ -69,7 +69,7 @@ namespace ValteMex.NPM.BusinessLayer
             string sql = string.Format(@"SELECT * FROM CustomPollers WITH(NOLOCK) WHERE NetObjectPrefix = @NetObjectPrefix ORDER BY GroupName,UniqueName {0}", direction);
             var parms = new[]
                             {
-                                 new SqlParameter("@NetObjectPrefix", (object)netObjectTypePrefix ?? string.Empty),
+                                 new SqlParameter("@NetObjectPrefix", netObjectTypePrefix ?? string.Empty),
                             };
             return CustomPollers.FillCollection<CustomPollers>(CreateCustomPoller, sql, parms);
         }
@@ -219,7 +219,7 @@ where CP.CustomPollerID = @CustomPollerID";
             // Builds a grid for one node's table (GetSubTree) pollers: one output row per SNMP
             // table row, one column per poller. Returns null when the node has no status rows, or
             // when neither the label poller nor any passed poller is assigned to the node.
-            DataTable historyTable = new DataTable();
+            DataTable statusTable = new DataTable();
 
             StringBuilder pollerIDs = new StringBuilder();
             string or = string.Empty;
@@ -250,10 +250,10 @@ where CP.CustomPollerID = @CustomPollerID";
 
             using (SqlCommand cmd = SqlHelper.GetTextCommand(Limitation.LimitSQL(finalSql, limitationIDs)))
             {
-                historyTable = SqlHelper.ExecuteDataTable(cmd);
+                statusTable = SqlHelper.ExecuteDataTable(cmd);
             }
 
-            if (historyTable.Rows.Count == 0) return null;
+            if (statusTable.Rows.Count == 0) return null;
 
             // Below logic fetches the custom poller - which is based on the data to show
             // it tries this way - 
@@ -286,7 +286,7 @@ where CP.CustomPollerID = @CustomPollerID";
                 }
             }
             if (pollerAssignment != null)
-                return GetCustomPollerTable(historyTable, pollerAssignment);
+                return GetCustomPollerTable(statusTable, pollerAssignment);
             else return null;
         }
 
@@ -558,37 +558,37 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
         /// </summary>
         private CustomPoller CreateCustomPoller(IDataReader reader)
         {
-            CustomPoller p = new CustomPoller();
-            p.CustomPollerID = this.DatabaseFunctions.GetGuid(reader, "CustomPollerID");
-            p.CustomPollerParserID = this.DatabaseFunctions.GetInt32(reader, "CustomPollerParserID");
-            p.DefaultDisplayTimeUnitID = this.DatabaseFunctions.GetInt32(reader, "DefaultDisplayTimeUnitID");
-            p.Description = this.DatabaseFunctions.GetString(reader, "Description");
-            p.Enabled = this.DatabaseFunctions.GetBoolean(reader, "Enabled");
-            p.Format = this.DatabaseFunctions.GetString(reader, "Format");
-            p.GroupName = this.DatabaseFunctions.GetString(reader, "GroupName");
-            p.IncludeHistoricStatistics = this.DatabaseFunctions.GetBoolean(reader, "IncludeHistoricStatistics");
-            p.LastChange = this.DatabaseFunctions.GetDateTime(reader, "LastChange");
-            p.MIB = this.DatabaseFunctions.GetString(reader, "MIB");
-            p.NetObjectPrefix = this.DatabaseFunctions.GetString(reader, "NetObjectPrefix");
-            p.OID = this.DatabaseFunctions.GetString(reader, "OID");
+            CustomPoller poller = new CustomPoller();
+            poller.CustomPollerID = this.DatabaseFunctions.GetGuid(reader, "CustomPollerID");
+            poller.CustomPollerParserID = this.DatabaseFunctions.GetInt32(reader, "CustomPollerParserID");
+            poller.DefaultDisplayTimeUnitID = this.DatabaseFunctions.GetInt32(reader, "DefaultDisplayTimeUnitID");
+            poller.Description = this.DatabaseFunctions.GetString(reader, "Description");
+            poller.Enabled = this.DatabaseFunctions.GetBoolean(reader, "Enabled");
+            poller.Format = this.DatabaseFunctions.GetString(reader, "Format");
+            poller.GroupName = this.DatabaseFunctions.GetString(reader, "GroupName");
+            poller.IncludeHistoricStatistics = this.DatabaseFunctions.GetBoolean(reader, "IncludeHistoricStatistics");
+            poller.LastChange = this.DatabaseFunctions.GetDateTime(reader, "LastChange");
+            poller.MIB = this.DatabaseFunctions.GetString(reader, "MIB");
+            poller.NetObjectPrefix = this.DatabaseFunctions.GetString(reader, "NetObjectPrefix");
+            poller.OID = this.DatabaseFunctions.GetString(reader, "OID");
             // PollerType must be one of C, R, S or F in any letter case; any other value throws
             // while reading the row.
-            p.PollerType = MapCustomPollerType(this.DatabaseFunctions.GetString(reader, "PollerType"));
-            if (p.PollerType == CustomPollerType.COUNTER)
-                p.TimeUnitID = 1;
-            p.SNMPGetType = this.DatabaseFunctions.GetString(reader, "SNMPGetType");
-            p.TimeUnitID = this.DatabaseFunctions.GetInt32(reader, "TimeUnitID");
-            p.TimeUnitQuantity = this.DatabaseFunctions.GetInt32(reader, "TimeUnitQuantity");
-            p.UniqueName = this.DatabaseFunctions.GetString(reader, "UniqueName");
-            p.Unit = this.DatabaseFunctions.GetString(reader, "Unit");
-            p.ColumnNumber = this.DatabaseFunctions.GetInt32(reader, "ColumnNumber");
-            p.Formula = this.DatabaseFunctions.GetString(reader, "Formula");
-            p.LabelType = MapLabelType(this.DatabaseFunctions.GetString(reader, "LabelType"));
-            p.LabelDetail = this.DatabaseFunctions.GetString(reader, "LabelDetail");
-            p.TimeUnits = TimeUnitDAL.GetTimeUnits();
-            p.PollerEnums = CustomPollerEnumDAL.GetCustomPollerEnums(p.CustomPollerID);
-            p.PollInterval = this.DatabaseFunctions.GetInt32(reader, "PollInterval");
-            return p;
+            poller.PollerType = MapCustomPollerType(this.DatabaseFunctions.GetString(reader, "PollerType"));
+            if (poller.PollerType == CustomPollerType.COUNTER)
+                poller.TimeUnitID = 1;
+            poller.SNMPGetType = this.DatabaseFunctions.GetString(reader, "SNMPGetType");
+            poller.TimeUnitID = this.DatabaseFunctions.GetInt32(reader, "TimeUnitID");
+            poller.TimeUnitQuantity = this.DatabaseFunctions.GetInt32(reader, "TimeUnitQuantity");
+            poller.UniqueName = this.DatabaseFunctions.GetString(reader, "UniqueName");
+            poller.Unit = this.DatabaseFunctions.GetString(reader, "Unit");
+            poller.ColumnNumber = this.DatabaseFunctions.GetInt32(reader, "ColumnNumber");
+            poller.Formula = this.DatabaseFunctions.GetString(reader, "Formula");
+            poller.LabelType = MapLabelType(this.DatabaseFunctions.GetString(reader, "LabelType"));
+            poller.LabelDetail = this.DatabaseFunctions.GetString(reader, "LabelDetail");
+            poller.TimeUnits = TimeUnitDAL.GetTimeUnits();
+            poller.PollerEnums = CustomPollerEnumDAL.GetCustomPollerEnums(poller.CustomPollerID);
+            poller.PollInterval = this.DatabaseFunctions.GetInt32(reader, "PollInterval");
+            return poller;
         }
 
         /// <summary>
@@ -596,17 +596,17 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
         /// mixed-case forms back ("Interface", "SameTable", "Generic", or empty), so a round trip
         /// preserves the meaning, though not the stored case.
         /// </summary>
-        private CustomPollerLabelType MapLabelType(string p)
+        private CustomPollerLabelType MapLabelType(string labelType)
         {
-            if (String.IsNullOrEmpty(p))
+            if (String.IsNullOrEmpty(labelType))
                 return CustomPollerLabelType.NONE;
-            switch (p.ToUpperInvariant())
+            switch (labelType.ToUpperInvariant())
             {
                 case "INTERFACE": return CustomPollerLabelType.INTERFACE;
                 case "SAMETABLE": return CustomPollerLabelType.SAMETABLE;
                 case "GENERIC": return CustomPollerLabelType.GENERIC;
             }
-            throw new ArgumentOutOfRangeException(string.Format("Unexpected custom poller label type {0}", p));
+            throw new ArgumentOutOfRangeException(string.Format("Unexpected custom poller label type {0}", labelType));
         }
 
         private string ReMapLabelType(CustomPollerLabelType type)
@@ -621,16 +621,16 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
             throw new ArgumentOutOfRangeException(string.Format("Unexpected custom poller label type {0}", ((int)type).ToString()));
         }
 
-        private CustomPollerType MapCustomPollerType(string p)
+        private CustomPollerType MapCustomPollerType(string pollerType)
         {
-            switch (p.ToUpperInvariant())
+            switch (pollerType.ToUpperInvariant())
             {
                 case "C": return CustomPollerType.COUNTER;
                 case "R": return CustomPollerType.RATE;
                 case "S": return CustomPollerType.STATUS;
                 case "F": return CustomPollerType.FLAGS;
             }
-            throw new ArgumentOutOfRangeException(string.Format("Unexpected custom poller type {0}", p));
+            throw new ArgumentOutOfRangeException(string.Format("Unexpected custom poller type {0}", pollerType));
         }
 
         /// <summary>
@@ -659,7 +659,7 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
         }
         #endregion
 
-        #region 3. Pollers and 4. ResourcesHostEditor
+        #region Pollers and ResourcesHostEditor
         /// <summary>
         /// Returns data for the top x number of pollers based on the maxRecords param.
         /// </summary>
@@ -1000,7 +1000,7 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
                 history = SqlHelper.ExecuteDataTable(command);
             }
             history.TableName = "History";
-            return history; ;
+            return history;
         }
         #endregion
 
@@ -1101,7 +1101,7 @@ DELETE FROM CustomPollers WHERE CustomPollerID=@CustomPollerID";
                 history = SqlHelper.ExecuteDataTable(command);
             }
             history.TableName = "History";
-            return history; ;
+            return history;
         }
         #endregion
 
@@ -1246,19 +1246,19 @@ SubTreePollers.PollerGroupName, SubTreePollers.PollerType, SubTreePollers.Custom
             return dt;
         }
 
-        public List<string> GetInterfaceCustomPollerRowsData(Guid guid, int interfaceId)
+        public List<string> GetInterfaceCustomPollerRowsData(Guid customPollerID, int interfaceId)
         {
-            return GetCustomPollerRowsData(guid, "InterfaceID = " + interfaceId.ToString());
+            return GetCustomPollerRowsData(customPollerID, "InterfaceID = " + interfaceId.ToString());
         }
 
-        public List<string> GetNodeCustomPollerRowsData(Guid guid, int nodeId)
+        public List<string> GetNodeCustomPollerRowsData(Guid customPollerID, int nodeId)
         {
-            return GetCustomPollerRowsData(guid, "NodeID = " + nodeId.ToString());
+            return GetCustomPollerRowsData(customPollerID, "NodeID = " + nodeId.ToString());
         }
 
-        public List<string> GetSummaryCustomPollerRowsData(Guid guid)
+        public List<string> GetSummaryCustomPollerRowsData(Guid customPollerID)
         {
-            return GetCustomPollerRowsData(guid, string.Empty);
+            return GetCustomPollerRowsData(customPollerID, string.Empty);
         }
 
         /// <summary>
@@ -1266,7 +1266,7 @@ SubTreePollers.PollerGroupName, SubTreePollers.PollerType, SubTreePollers.Custom
         /// "CustomPollerAssignment." is prepended to it. An empty condition returns the row IDs
         /// across all assignments of the poller.
         /// </summary>
-        private List<string> GetCustomPollerRowsData(Guid guid, string whereCondition)
+        private List<string> GetCustomPollerRowsData(Guid customPollerID, string whereCondition)
         {
             List<string> rows = new List<string>();
             string sql = string.Format(@"SELECT DISTINCT RowID FROM CustomPollerStatus WITH(NOLOCK) 
@@ -1274,7 +1274,7 @@ SubTreePollers.PollerGroupName, SubTreePollers.PollerType, SubTreePollers.Custom
 							WHERE CustomPollerAssignment.CustomPollerID = @CustomPollerID {0}", string.IsNullOrEmpty(whereCondition) ? string.Empty : (" AND CustomPollerAssignment." + whereCondition));
             using (SqlCommand command = SqlHelper.GetTextCommand(sql))
             {
-                command.Parameters.Add("@CustomPollerID", SqlDbType.UniqueIdentifier).Value = guid;
+                command.Parameters.Add("@CustomPollerID", SqlDbType.UniqueIdentifier).Value = customPollerID;
 
                 using (IDataReader reader = SqlHelper.ExecuteReader(command))
                 {

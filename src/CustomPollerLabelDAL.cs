@@ -73,12 +73,12 @@ namespace ValteMex.NPM.BusinessLayer
             var rowIdColumn = new DataColumn("RowID", typeof(string));
             var labelColumn = new DataColumn("Label", typeof(string));
             dataTable.Columns.AddRange(new[] { assignmentColumn, rowIdColumn, labelColumn });
-            foreach (var assignment in labels)
+            foreach (var label in labels)
             {
                 var row = dataTable.NewRow();
-                row[assignmentColumn] = assignment.CustomPollerAssignmentID;
-                row[rowIdColumn] = assignment.RowID;
-                row[labelColumn] = assignment.Label;
+                row[assignmentColumn] = label.CustomPollerAssignmentID;
+                row[rowIdColumn] = label.RowID;
+                row[labelColumn] = label.Label;
                 dataTable.Rows.Add(row);
             }
 

@@ -38,7 +38,7 @@ namespace ValteMex.NPM.BusinessLayer
                 using (IDataReader reader = SqlHelper.ExecuteReader(sqlCommand))
                 {
                     // An id with no row returns null rather than throwing.
-                    if (reader.Read() == false)
+                    if (!reader.Read())
                         return null;
                     return CreateCustomPollerParser(reader);
                 }
@@ -97,7 +97,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// </summary>
         private CustomPollerParser CreateCustomPollerParser(IDataReader reader)
         {
-            var cpp = new CustomPollerParser
+            return new CustomPollerParser
             {
                 ID = DatabaseFunctions.GetInt32(reader, "CustomPollerParserID"),
                 Name = DatabaseFunctions.GetString(reader, "Name"),
@@ -108,8 +108,6 @@ namespace ValteMex.NPM.BusinessLayer
                 SupportsStatus = DatabaseFunctions.GetBoolean(reader, "SupportsStatus"),
                 AvailableForPublic = DatabaseFunctions.GetBoolean(reader, "AvailableForPublic")
             };
-
-            return cpp;
         }
 
        

@@ -229,25 +229,25 @@ namespace ValteMex.NPM.BusinessLayer
         /// Resource specified for Counter custom poller views
         /// Returns a list containing Row IDs of all Enum pollers for a given node, which has a CustomPollerLabel assigned.
         /// </summary>
-        /// <param name="guid"></param>
+        /// <param name="customPollerID"></param>
         /// <param name="nodeId"></param>
         /// <returns></returns>
-        List<string> GetNodeCustomPollerRowsData(Guid guid, Int32 nodeId);
+        List<string> GetNodeCustomPollerRowsData(Guid customPollerID, Int32 nodeId);
         /// <summary>
         /// Resource specified for Counter custom poller views
         /// Returns a list containing Row IDs of all Enum pollers for a given interface, which has a CustomPollerLabel assigned.
         /// </summary>
-        /// <param name="guid"></param>
+        /// <param name="customPollerID"></param>
         /// <param name="interfaceId"></param>
         /// <returns></returns>
-        List<string> GetInterfaceCustomPollerRowsData(Guid guid, int interfaceId);
+        List<string> GetInterfaceCustomPollerRowsData(Guid customPollerID, int interfaceId);
         /// <summary>
         /// Resource specified for Counter custom poller views
         /// Returns a list containing Row IDs of all Enum pollers, which has a CustomPollerLabel assigned.
         /// </summary>
-        /// <param name="guid"></param>
+        /// <param name="customPollerID"></param>
         /// <returns></returns>
-        List<string> GetSummaryCustomPollerRowsData(Guid guid);
+        List<string> GetSummaryCustomPollerRowsData(Guid customPollerID);
         /// <summary>
         /// 
         /// </summary>
