@@ -101,12 +101,12 @@ WHERE (CustomPollerAssignmentID in (SELECT CustomPollerAssignmentID FROM CustomP
 		/// </summary>
 		public List<CustomPollerStatistic> GetCustomPollerStatistics(Guid customPollerID, int nodeID, int interfaceID, int numberOfElements)
 		{
-			string queryTextNodes = null;
+			string queryText = null;
 			
 			// Same node/interface split as IsAssigned: interfaceID 0 selects node-level
 			// assignments only.
 			if (interfaceID == 0)
-				queryTextNodes = @"
+				queryText = @"
 Set ROWCOUNT @RowCount
 
 SELECT * FROM CustomPollerStatistics_Detail WITH(NOLOCK) 
@@ -117,7 +117,7 @@ Set ROWCOUNT 0
 ";
 				
 			else
-				queryTextNodes = @"
+				queryText = @"
 Set ROWCOUNT @RowCount
 
 SELECT * FROM CustomPollerStatistics_Detail WITH(NOLOCK) 
@@ -128,7 +128,7 @@ Set ROWCOUNT 0
 ";
 			List<CustomPollerStatistic> result = new List<CustomPollerStatistic>();
 
-			using (SqlCommand cmd = this.SqlHelper.GetTextCommand(queryTextNodes))
+			using (SqlCommand cmd = this.SqlHelper.GetTextCommand(queryText))
 			{
 				cmd.Parameters.Add("@CustomPollerID", SqlDbType.UniqueIdentifier).Value = customPollerID;
 				if (interfaceID == 0)

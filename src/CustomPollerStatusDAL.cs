@@ -83,13 +83,13 @@ WHERE CustomPollerID = @CustomPollerID AND InterfaceID = @InterfaceID))";
 				{
 					cmd.Parameters.Add("@InterfaceID", SqlDbType.Int).Value = interfaceID;
 				}
-				using (var tab = this.SqlHelper.ExecuteReader(cmd))
+				using (var reader = this.SqlHelper.ExecuteReader(cmd))
 				{
-					while (tab.Read())
+					while (reader.Read())
 					{
 						// The status table holds a single Rate, so it is copied into MinRate,
 						// MaxRate and AvgRate.
-						result.Add(this.CreateCustomPollerStatistic(tab, false));
+						result.Add(this.CreateCustomPollerStatistic(reader, false));
 					}
 				}
 			}
@@ -139,15 +139,15 @@ IF @history=1
 
 			// Column names must match the destination table, because bulk copy maps columns by
 			// name.
-			DataTable table1 = new DataTable("CustomPollerStatus");
+			DataTable statusTable = new DataTable("CustomPollerStatus");
 			DataColumn customPollerAssignmentColumn = new DataColumn("CustomPollerAssignmentID", typeof(Guid));
 			DataColumn timestampColumn = new DataColumn("DateTime", typeof(DateTime));
 			DataColumn rateColumn = new DataColumn("Rate", typeof(float));
 			DataColumn totalColumn = new DataColumn("Total", typeof(float));
 			DataColumn rawStatusColumn = new DataColumn("RawStatus", typeof(float));
 			DataColumn statusColumn = new DataColumn("Status", typeof(string));
-			DataColumn rowIdColumns = new DataColumn("RowID", typeof(string));
-			table1.Columns.AddRange(new[]
+			DataColumn rowIdColumn = new DataColumn("RowID", typeof(string));
+			statusTable.Columns.AddRange(new[]
 			                        	{
 			                        		customPollerAssignmentColumn,
 			                        		timestampColumn,
@@ -155,12 +155,12 @@ IF @history=1
 			                        		totalColumn,
 			                        		rawStatusColumn,
 			                        		statusColumn,
-			                        		rowIdColumns
+			                        		rowIdColumn
 			                        	});
 
 			foreach (CustomPollerStatistic cps in rowStatuses)
 			{
-				DataRow row = table1.NewRow();
+				DataRow row = statusTable.NewRow();
 				row[customPollerAssignmentColumn] = cps.CustomPollerAssignmentID;
 				row[timestampColumn] = cps.DateTime;
 				// Only AvgRate is kept, because the status table has one Rate column.
@@ -168,13 +168,13 @@ IF @history=1
 				row[totalColumn] = this.ValueOrDBNull(cps.Total);
 				row[rawStatusColumn] = this.ValueOrDBNull(cps.RawStatus);
 				row[statusColumn] = cps.Status;
-				row[rowIdColumns] = cps.RowID;
-				table1.Rows.Add(row);
+				row[rowIdColumn] = cps.RowID;
+				statusTable.Rows.Add(row);
 			}
 
 			// Create a DataTable for bulk copying into the CustomPollerStatistics_Detail table
-			DataTable table2 = new DataTable("CustomPollerStatistics_Detail");
-			// table2 stays empty and is never copied when history is off.
+			DataTable detailTable = new DataTable("CustomPollerStatistics_Detail");
+			// detailTable stays empty and is never copied when history is off.
 			if (includeHistorical)
 			{
 				DataColumn archiveCustomPollerAssignmentColumn = new DataColumn("CustomPollerAssignmentID", typeof(Guid));
@@ -187,7 +187,7 @@ IF @history=1
 				DataColumn archiveRawStatusColumn = new DataColumn("RawStatus", typeof(float));
 				DataColumn archiveStatusColumn = new DataColumn("Status_N", typeof(string));
 				DataColumn archiveRowIdColumn = new DataColumn("RowID", typeof(string));
-				table2.Columns.AddRange(new[]
+				detailTable.Columns.AddRange(new[]
 				                        	{
 				                        		archiveCustomPollerAssignmentColumn,
 				                        		archiveColumn,
@@ -202,7 +202,7 @@ IF @history=1
 				                        	});
 				foreach (CustomPollerStatistic cps in rowStatuses)
 				{
-					DataRow row = table2.NewRow();
+					DataRow row = detailTable.NewRow();
 					row[archiveCustomPollerAssignmentColumn] = cps.CustomPollerAssignmentID;
 					row[archiveColumn] = 0;
 					row[archiveTimestampColumn] = cps.DateTime;
@@ -214,7 +214,7 @@ IF @history=1
 					row[archiveRawStatusColumn] = this.ValueOrDBNull(cps.RawStatus);
 					row[archiveStatusColumn] = cps.Status;
 					row[archiveRowIdColumn] = cps.RowID;
-					table2.Rows.Add(row);
+					detailTable.Rows.Add(row);
 				}
 			}
 
@@ -230,10 +230,10 @@ IF @history=1
 				}
 
 				// The delete has to come first, or the old rows would remain next to the new ones.
-				this.SqlHelper.ExecuteBulkCopy(table1.TableName, table1, conn, tran);
+				this.SqlHelper.ExecuteBulkCopy(statusTable.TableName, statusTable, conn, tran);
 				if (includeHistorical)
 				{
-					this.SqlHelper.ExecuteBulkCopy(table2.TableName, table2, conn, tran);
+					this.SqlHelper.ExecuteBulkCopy(detailTable.TableName, detailTable, conn, tran);
 				}
 				tran.Commit();
 			}
@@ -262,11 +262,11 @@ IF @history=1
 				{
 					cmd.Parameters.AddWithValue("row", rowId);
 				}
-				using (IDataReader tab = this.SqlHelper.ExecuteReader(cmd))
+				using (IDataReader reader = this.SqlHelper.ExecuteReader(cmd))
 				{
-					if (tab.Read())
+					if (reader.Read())
 					{
-						return this.CreateCustomPollerStatistic(tab, false);
+						return this.CreateCustomPollerStatistic(reader, false);
 					}
 
 					return null;

@@ -34,7 +34,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// </summary>
         int InsertInterface(Interface _interface, string checkQuery);
         void DeleteInterface(Interface _interface);
-        void DeleteInterface(int _interfaceId);
+        void DeleteInterface(int interfaceId);
         /// <summary>
         /// Returns the core model type; GetInterface below returns the older NPM model and is
         /// marked obsolete.

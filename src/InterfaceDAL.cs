@@ -132,23 +132,23 @@ WHERE InterfaceID=@InterfaceID";
         /// Deletes the interface with its scheduled jobs and custom poller assignments and writes an
         /// Interface Removed event; an unknown id does nothing.
         /// </summary>
-        public void DeleteInterface(int _interfaceId)
+        public void DeleteInterface(int interfaceId)
         {
-            Interface deleted = GetNpmInterface(_interfaceId);
+            Interface deleted = GetNpmInterface(interfaceId);
             if (deleted == null)
                 return;
 
-            SnmpJobFactory.DeleteScheduledJobsForInterface(_interfaceId);
-            foreach (var assignment in CustomPollerAssignmentDAL.GetAssignmentsForInterface(_interfaceId))
+            SnmpJobFactory.DeleteScheduledJobsForInterface(interfaceId);
+            foreach (var assignment in CustomPollerAssignmentDAL.GetAssignmentsForInterface(interfaceId))
                 CustomPollerAssignmentDAL.DeleteAssignment(assignment);
 
             using (SqlCommand cmd = SqlHelper.GetTextCommand("DELETE FROM Interfaces WHERE InterfaceID=@InterfaceID"))
             {
-                cmd.Parameters.AddWithValue("@InterfaceID", _interfaceId);
+                cmd.Parameters.AddWithValue("@InterfaceID", interfaceId);
                 SqlHelper.ExecuteNonQuery(cmd);
             }
 
-            EventsDAL.InsertEvent(deleted.NodeID, _interfaceId, "I", InterfaceRemovedEventType,
+            EventsDAL.InsertEvent(deleted.NodeID, interfaceId, "I", InterfaceRemovedEventType,
                 string.Format("Interface {0} was removed", deleted.Caption ?? deleted.InterfaceName));
         }
 

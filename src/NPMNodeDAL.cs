@@ -49,14 +49,14 @@ namespace ValteMex.NPM.BusinessLayer
 
         public Node GetNPMNodeWithOptions(int nodeID, bool includeInterfaces, bool includeVolumes)
         {
-            string nodeOrionSWQL = @"SELECT dbo.[Nodes].* FROM dbo.[Nodes] WITH(NOLOCK)  WHERE dbo.[Nodes].NodeID = @NodeId";
+            string nodeSql = @"SELECT dbo.[Nodes].* FROM dbo.[Nodes] WITH(NOLOCK)  WHERE dbo.[Nodes].NodeID = @NodeId";
 
             var nodeParams = new SqlParameter[]{ new SqlParameter("@NodeId", nodeID) };
 
             // The flags reach CreateNode in this order: interfaces, then volumes.
             Node result = ValteMex.Orion.Core.Common.Models.Nodes.GetCollectionItem<Nodes, bool>(
                 new Collection<int, Node>.CreateElementWithParams<bool>(NodeDAL.CreateNode),
-                nodeOrionSWQL, nodeParams, new bool[] { includeInterfaces, includeVolumes });
+                nodeSql, nodeParams, new bool[] { includeInterfaces, includeVolumes });
 
             if (result != null)
             {
@@ -66,18 +66,18 @@ namespace ValteMex.NPM.BusinessLayer
             throw new ArgumentOutOfRangeException("nodeId", string.Format("Node Id {0} does not exist", nodeID));
         }
 
-        public static bool IsEWEntity(Interface i, out long recordID)
+        public static bool IsEWEntity(Interface _interface, out long recordID)
         { 
-            var SWQL =
+            var sql =
 @"SELECT  tbl.RecordID
 FROM NPM_NV_EW_ENTITY AS tbl WITH(NOLOCK)  
 LEFT JOIN NPM_NODES nod WITH(NOLOCK) ON (nod.ID = tbl.NPMNodeID) 
 WHERE (nod.RowStatus=0) AND (nod.OrionNodeID=@NodeID) 
 AND(tbl.InterfaceIndex=@InterfaceIndex)";
 
-            var cmd = ValteMex.Orion.Common.SqlHelper.GetTextCommand(SWQL); 
-            cmd.Parameters.AddWithValue("@NodeID", i.NodeID);
-            cmd.Parameters.AddWithValue("@InterfaceIndex", i.InterfaceIndex);
+            var cmd = ValteMex.Orion.Common.SqlHelper.GetTextCommand(sql); 
+            cmd.Parameters.AddWithValue("@NodeID", _interface.NodeID);
+            cmd.Parameters.AddWithValue("@InterfaceIndex", _interface.InterfaceIndex);
             using (var rdr = ValteMex.Orion.Common.SqlHelper.ExecuteReader(cmd))
             {
                 // Returns on the first row, so if several records match, only the first RecordID
@@ -94,21 +94,21 @@ AND(tbl.InterfaceIndex=@InterfaceIndex)";
         }
 
 
-        internal static void UpdateEWEntityPowerLevel(Interface i, EnergyWiseLevel status)
+        internal static void UpdateEWEntityPowerLevel(Interface _interface, EnergyWiseLevel level)
         {
             // An enum value of 0 is written as 1, and 2 as 3.
-            int ewLevel = ((int)status + 1); // db EW levels are 0 based
+            int ewLevel = ((int)level + 1); // db EW levels are 0 based
 
-            var SWQL =
+            var sql =
             @"UPDATE tbl SET tbl.EnergyWiseCurrentLevel=@Level 
             FROM NPM_NV_EW_ENTITY tbl
             LEFT JOIN NPM_NODES nod ON (nod.ID = tbl.NPMNodeID) 
             WHERE (nod.RowStatus=0) AND (nod.OrionNodeID=@NodeID) AND(tbl.InterfaceIndex=@InterfaceIndex)";
 
-            using (var cmd = ValteMex.Orion.Common.SqlHelper.GetTextCommand(SWQL)) 
+            using (var cmd = ValteMex.Orion.Common.SqlHelper.GetTextCommand(sql)) 
             {
-                cmd.Parameters.AddWithValue("@NodeID", i.NodeID);
-                cmd.Parameters.AddWithValue("@InterfaceIndex", i.InterfaceIndex);
+                cmd.Parameters.AddWithValue("@NodeID", _interface.NodeID);
+                cmd.Parameters.AddWithValue("@InterfaceIndex", _interface.InterfaceIndex);
                 cmd.Parameters.AddWithValue("@Level", ewLevel);
                 // No error is raised when no row matches; the update just changes nothing.
                 ValteMex.Orion.Common.SqlHelper.ExecuteNonQuery(cmd);                
@@ -131,8 +131,8 @@ AND(tbl.InterfaceIndex=@InterfaceIndex)";
 
         private Boolean IsPollingEnabled(int nodeID,string pollerTypePattern)
         {
-            var SWQL = @"SELECT PollerID from Pollers WHERE PollerType LIKE @pollerTypePattern AND NetObjectID = @nodeID AND NetObjectType = 'N'";
-            using(var cmd = SqlHelper.GetTextCommand(SWQL))
+            var sql = @"SELECT PollerID from Pollers WHERE PollerType LIKE @pollerTypePattern AND NetObjectID = @nodeID AND NetObjectType = 'N'";
+            using(var cmd = SqlHelper.GetTextCommand(sql))
             {
                 cmd.Parameters.AddWithValue("@nodeID", nodeID);
                 cmd.Parameters.AddWithValue("@pollerTypePattern",pollerTypePattern);
@@ -141,7 +141,7 @@ AND(tbl.InterfaceIndex=@InterfaceIndex)";
 
                 // ExecuteScalar returns null when no poller row matches, so any matching poller
                 // counts as enabled.
-                return result == null ? false : true;
+                return result != null;
             }
         }
 
@@ -150,9 +150,9 @@ AND(tbl.InterfaceIndex=@InterfaceIndex)";
             // Only rows with RowStatus 0 are changed, so repeated calls leave rows already set to
             // 2 untouched. The EW entity queries here also require RowStatus 0, so this node's
             // entities stop matching them.
-            var SWQL = @"UPDATE NPM_NODES SET RowStatus = 2 WHERE OrionNodeID = @NodeID AND RowStatus = 0";
+            var sql = @"UPDATE NPM_NODES SET RowStatus = 2 WHERE OrionNodeID = @NodeID AND RowStatus = 0";
 
-            using (var cmd = SqlHelper.GetTextCommand(SWQL))
+            using (var cmd = SqlHelper.GetTextCommand(sql))
             {
                 cmd.Parameters.AddWithValue("@NodeID", nodeID);
                 SqlHelper.ExecuteNonQuery(cmd);

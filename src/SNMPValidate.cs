@@ -20,8 +20,7 @@ namespace ValteMex.NPM.BusinessLayer
         {
             using (_log.Block())
             {
-                SNMPValidate svalidate = new SNMPValidate();
-                return svalidate.InternalValidateSNMP(snmpVersion, ip, snmpPort, community, authKey, authType, privacyType, privacyPassword, context, username);
+                return new SNMPValidate().InternalValidateSNMP(snmpVersion, ip, snmpPort, community, authKey, authType, privacyType, privacyPassword, context, username);
             }
         }
         /// <summary>
@@ -44,7 +43,7 @@ namespace ValteMex.NPM.BusinessLayer
 
             // Version 3 authenticates through a session handle built from the user, auth and
             // privacy settings. Other versions use only the community string.
-            if (request.SNMPVersion == 3)
+            if (request.SNMPVersion == (int)SNMPVersion.V3)
             {
                 CV3SessionHandle handle = new CV3SessionHandle();
                 handle.Username = username;
