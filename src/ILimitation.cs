@@ -8,6 +8,6 @@ namespace ValteMex.NPM.BusinessLayer
     /// </summary>
     public interface ILimitation
     {
-        string LimitSQL(string p, List<int> limitationIDs);
+        string LimitSQL(string sql, List<int> limitationIDs);
     }
 }

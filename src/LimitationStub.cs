@@ -14,9 +14,9 @@ namespace ValteMex.NPM.BusinessLayer
     public class LimitationStub : ILimitation
     {
         #region ILimitation Members
-        public string LimitSQL(string p, List<int> limitationIDs)
+        public string LimitSQL(string sql, List<int> limitationIDs)
         {
-            return Limitation.LimitSQL(p, limitationIDs);
+            return Limitation.LimitSQL(sql, limitationIDs);
         }
         #endregion
     }

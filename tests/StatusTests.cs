@@ -26,9 +26,9 @@ namespace ValteMex.NPM.BusinessLayer.Tests
         /// </summary>
         private sealed class FailingBulkCopy : SqlHelperStub, ISqlHelper
         {
-            public new void ExecuteBulkCopy(string p, DataTable table, SqlConnection connection, SqlTransaction transaction)
+            public new void ExecuteBulkCopy(string tableName, DataTable table, SqlConnection connection, SqlTransaction transaction)
             {
-                base.ExecuteBulkCopy(p, table, connection, transaction);
+                base.ExecuteBulkCopy(tableName, table, connection, transaction);
                 throw new InvalidOperationException("bulk copy failed");
             }
         }

@@ -11,24 +11,24 @@ namespace ValteMex.NPM.BusinessLayer.DAL
     /// </summary>
     public class CredentialManagerStub : CredentialManager, ICredentialManager
     {
-        TCredential ICredentialManager.GetCredential<TCredential>(string type, int id)
+        TCredential ICredentialManager.GetCredential<TCredential>(string owner, int id)
         {
-            return base.GetCredential<TCredential>(type, id);
+            return base.GetCredential<TCredential>(owner, id);
         }
 
-        void ICredentialManager.UpdateCredential<TCredential>(string type, TCredential credential)
+        void ICredentialManager.UpdateCredential<TCredential>(string owner, TCredential credential)
         {
-            base.UpdateCredential<TCredential>(type, credential);
+            base.UpdateCredential<TCredential>(owner, credential);
         }
 
-        void ICredentialManager.AddCredential<TCredential>(string type, TCredential credential)
+        void ICredentialManager.AddCredential<TCredential>(string owner, TCredential credential)
         {
-            base.AddCredential<TCredential>(type, credential);
+            base.AddCredential<TCredential>(owner, credential);
         }
 
-        void ICredentialManager.DeleteCredential(string type, int id)
+        void ICredentialManager.DeleteCredential(string owner, int id)
         {
-            base.DeleteCredential(type, id);
+            base.DeleteCredential(owner, id);
         }
     }
 }

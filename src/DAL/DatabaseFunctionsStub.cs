@@ -57,29 +57,29 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         /// The string overloads look the column up by name, whereas the int overloads take its
         /// ordinal position.
         /// </summary>
-        public int GetInt32(IDataReader reader, string p)
+        public int GetInt32(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetInt32(reader, p);
+            return DatabaseFunctions.GetInt32(reader, columnName);
         }
 
-        public string GetString(IDataReader reader, string p)
+        public string GetString(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetString(reader, p);
+            return DatabaseFunctions.GetString(reader, columnName);
         }
 
-        public bool GetBoolean(IDataReader reader, string p)
+        public bool GetBoolean(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetBoolean(reader, p);
+            return DatabaseFunctions.GetBoolean(reader, columnName);
         }
 
-        public Guid GetGuid(IDataReader reader, string p)
+        public Guid GetGuid(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetGuid(reader, p);
+            return DatabaseFunctions.GetGuid(reader, columnName);
         }
 
-        public DateTime GetDateTime(IDataReader reader, string p)
+        public DateTime GetDateTime(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetDateTime(reader, p);
+            return DatabaseFunctions.GetDateTime(reader, columnName);
         }
 
         public short GetInt16(IDataReader reader, int fieldNum)
@@ -120,14 +120,14 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         /// A second region on the same interface adds the name-based float and byte readers, which
         /// forward in the same way.
         /// </summary>
-        public float GetFloat(IDataReader reader, string p)
+        public float GetFloat(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetFloat(reader, p);
+            return DatabaseFunctions.GetFloat(reader, columnName);
         }
 
-        public byte GetByte(IDataReader reader, string p)
+        public byte GetByte(IDataReader reader, string columnName)
         {
-            return DatabaseFunctions.GetByte(reader, p);
+            return DatabaseFunctions.GetByte(reader, columnName);
         }
         #endregion
     }

@@ -20,7 +20,7 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         /// <summary>
         /// Deletes the credential with the given id for that owner.
         /// </summary>
-        void DeleteCredential(string CredentialOwner, int p);
+        void DeleteCredential(string owner, int id);
     }
 
 }

@@ -26,11 +26,11 @@ namespace ValteMex.NPM.BusinessLayer.DAL
 		/// Name-based overloads look the column up by name, so they keep working when column order
 		/// changes.
 		/// </summary>
-		int GetInt32(IDataReader reader, string p);
-		string GetString(IDataReader reader, string p);
-		bool GetBoolean(IDataReader reader, string p);
-		Guid GetGuid(IDataReader reader, string p);
-		DateTime GetDateTime(IDataReader reader, string p);
+		int GetInt32(IDataReader reader, string columnName);
+		string GetString(IDataReader reader, string columnName);
+		bool GetBoolean(IDataReader reader, string columnName);
+		Guid GetGuid(IDataReader reader, string columnName);
+		DateTime GetDateTime(IDataReader reader, string columnName);
 		Int16 GetInt16(IDataReader reader, int fieldNum);
 		float GetFloat(IDataReader reader, int fieldNum);
 		bool GetBoolean(IDataReader reader, int fieldNum);
@@ -38,8 +38,8 @@ namespace ValteMex.NPM.BusinessLayer.DAL
 
 		// Database connection
         SqlConnection OpenNewDatabaseConnection();
-		float GetFloat(IDataReader reader, string p);
-		byte GetByte(IDataReader reader, string p);
+		float GetFloat(IDataReader reader, string columnName);
+		byte GetByte(IDataReader reader, string columnName);
 		
 	}
 }

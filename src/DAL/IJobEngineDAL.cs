@@ -7,6 +7,6 @@ namespace ValteMex.NPM.BusinessLayer.DAL
     /// </summary>
     public interface IJobEngineDAL
     {
-        JobEngineInfo GetEngine(int p);
+        JobEngineInfo GetEngine(int engineID);
     }
 }

@@ -19,7 +19,7 @@ namespace ValteMex.NPM.BusinessLayer.DAL
 
         object ExecuteScalar(SqlCommand command);
 
-        SqlCommand GetStoredProcCommand(string p);
+        SqlCommand GetStoredProcCommand(string procedureName);
 
         DataSet ExecuteDataSet(SqlCommand command);
 	    /// <summary>
@@ -32,8 +32,8 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         /// Bulk-copies the table into the named destination, optionally within an existing
         /// transaction.
         /// </summary>
-        void ExecuteBulkCopy(string p, DataTable table, SqlConnection connection, SqlTransaction transaction);
-        void ExecuteBulkCopy(string p, DataTable table);
+        void ExecuteBulkCopy(string tableName, DataTable table, SqlConnection connection, SqlTransaction transaction);
+        void ExecuteBulkCopy(string tableName, DataTable table);
         bool ExecuteExists(string sqlCommandText);
         /// <summary>
         /// Parameterized form of ExecuteExists; use it instead of putting values into the SQL text.

@@ -719,10 +719,10 @@ END
 
                 // EntityType is set only on the sensitive path. It runs before the manager upsert,
                 // separately from it.
-                SqlCommand cmd2 = SqlHelper.GetTextCommand("UPDATE Nodes SET EntityType='Orion.UCS' WHERE NodeID=@NodeID");
-                cmd2.Parameters.Add("@NodeID", SqlDbType.Int).Value = ucsManager.NodeID;
+                SqlCommand entityTypeCmd = SqlHelper.GetTextCommand("UPDATE Nodes SET EntityType='Orion.UCS' WHERE NodeID=@NodeID");
+                entityTypeCmd.Parameters.Add("@NodeID", SqlDbType.Int).Value = ucsManager.NodeID;
 
-                SqlHelper.ExecuteNonQuery(cmd2);
+                SqlHelper.ExecuteNonQuery(entityTypeCmd);
             }
             else
             {
@@ -748,8 +748,7 @@ IF (@@rowcount = 0)
             }
 
             // The affected-row count covers the statements of the whole batch.
-            int queryResult = SqlHelper.ExecuteNonQuery(cmd);
-            return queryResult > 0;
+            return SqlHelper.ExecuteNonQuery(cmd) > 0;
         }
 
         /// <summary>

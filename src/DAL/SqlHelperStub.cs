@@ -1,21 +1,4 @@
-using Unity;
-using ValteMex.NPM.BusinessLayer.DAL;
-using ValteMex.NPM.Common.Models;
-using ValteMex.NPM.Strings;
 using ValteMex.Orion.Common;
-using ValteMex.Orion.Core.BusinessLayer;
-using ValteMex.Orion.Core.BusinessLayer.Jobs;
-using ValteMex.Orion.Core.Common;
-using ValteMex.Orion.Core.Common.Models;
-using ValteMex.Orion.Core.Jobs2;
-using ValteMex.Orion.Core.Models.Discovery;
-using ValteMex.Orion.Discovery.Contract.DiscoveryPlugin;
-using ValteMex.Orion.Discovery.Framework.Pluggability;
-using ValteMex.NPM.Common;
-using System.ServiceModel;
-using ValteMex.JobEngine.Contract2;
-using ValteMex.Logging;
-using ValteMex.NPM.Jobs;
 
 namespace ValteMex.NPM.BusinessLayer.DAL
 {
@@ -51,9 +34,9 @@ namespace ValteMex.NPM.BusinessLayer.DAL
             return SqlHelper.ExecuteScalar(command);
         }
 
-        public System.Data.SqlClient.SqlCommand GetStoredProcCommand(string p)
+        public System.Data.SqlClient.SqlCommand GetStoredProcCommand(string procedureName)
         {
-            return SqlHelper.GetStoredProcCommand(p);
+            return SqlHelper.GetStoredProcCommand(procedureName);
         }
 
         public System.Data.DataSet ExecuteDataSet(System.Data.SqlClient.SqlCommand command)
@@ -73,14 +56,14 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         /// <summary>
         /// Same as the overload below, but enlisted in the caller's connection and transaction.
         /// </summary>
-        public void ExecuteBulkCopy(string p, System.Data.DataTable table, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+        public void ExecuteBulkCopy(string tableName, System.Data.DataTable table, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
         {
-            SqlHelper.ExecuteBulkCopy(p, table, connection, transaction);
+            SqlHelper.ExecuteBulkCopy(tableName, table, connection, transaction);
         }
 
-        public void ExecuteBulkCopy(string p, System.Data.DataTable table)
+        public void ExecuteBulkCopy(string tableName, System.Data.DataTable table)
         {
-            SqlHelper.ExecuteBulkCopy(p, table);
+            SqlHelper.ExecuteBulkCopy(tableName, table);
         }
 
         public bool ExecuteExists(string sqlCommandText)
@@ -91,18 +74,6 @@ namespace ValteMex.NPM.BusinessLayer.DAL
         public bool ExecuteExistsParams(string sqlCommandText, params System.Data.SqlClient.SqlParameter[] parameters)
         {
             return SqlHelper.ExecuteExistsParams(sqlCommandText, parameters);
-        }
-    }
-
-    /// <summary>
-    /// Instance wrapper over the static JobEngineDAL.GetEngine, so engine lookups can be
-    /// substituted through IJobEngineDAL.
-    /// </summary>
-    public class JobEngineDALStub : IJobEngineDAL
-    {
-        public JobEngineInfo GetEngine(int p)
-        {
-            return JobEngineDAL.GetEngine(p);
         }
     }
 }
