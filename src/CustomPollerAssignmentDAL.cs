@@ -71,12 +71,12 @@ namespace ValteMex.NPM.BusinessLayer
             // yet committed.
             string query = string.Format("SELECT {0} FROM CustomPollerAssignment WITH(NOLOCK) WHERE CustomPollerAssignmentID=@id", Columns);
             SqlParameter[] param = new SqlParameter[] { new SqlParameter("@id", id) };
-            CustomPollerAssignment Assignment = Collection<Guid, CustomPollerAssignment>.GetCollectionItem<CustomPollerAssignments>(CreateCustomPollerAssignment, query, param);
-            if (Assignment == null)
+            CustomPollerAssignment assignment = Collection<Guid, CustomPollerAssignment>.GetCollectionItem<CustomPollerAssignments>(CreateCustomPollerAssignment, query, param);
+            if (assignment == null)
             {
                 throw new ArgumentOutOfRangeException("id", String.Format("CustomPollerAssignment Id {0} does not exist", id));
             }
-            return Assignment;
+            return assignment;
         }
 
         /// <summary>
@@ -91,14 +91,14 @@ namespace ValteMex.NPM.BusinessLayer
                                            new SqlParameter("@NodeID", nodeId),
                                            new SqlParameter("@CustomPollerID", customPollerId)
                                        };
-            CustomPollerAssignment Assignment = Collection<Guid, CustomPollerAssignment>.GetCollectionItem<CustomPollerAssignments>(CreateCustomPollerAssignment, query, param);
+            CustomPollerAssignment assignment = Collection<Guid, CustomPollerAssignment>.GetCollectionItem<CustomPollerAssignments>(CreateCustomPollerAssignment, query, param);
             // A missing assignment throws instead of returning null, as in
             // GetCustomPollerAssignment.
-            if (Assignment != null)
+            if (assignment != null)
             {
-                return Assignment;
+                return assignment;
             }
-            throw new ArgumentOutOfRangeException("id", String.Format("CustomPollerAssignment does not exist"));
+            throw new ArgumentOutOfRangeException("id", "CustomPollerAssignment does not exist");
         }
 
         public CustomPollerAssignments GetAssignmentsByCustomPollerID(Guid customPollerID)
@@ -228,17 +228,17 @@ VALUES (@CustomPollerAssignmentID, @AssignmentName, @CustomPollerID,  @NodeID, @
         /// Rows are matched on poller, node and interface, not on CustomPollerAssignmentID. Every
         /// row with that combination is removed.
         /// </summary>
-        public void DeleteAssignment(CustomPollerAssignment unAssignment)
+        public void DeleteAssignment(CustomPollerAssignment customPollerAssignment)
         {
             string textCommand =
                 "DELETE FROM CustomPollerAssignment WHERE (CustomPollerID = @CustomPollerID) AND (NodeID = @NodeID) AND (InterfaceID = @InterfaceID)";
             using (SqlCommand cmd = SqlHelper.GetTextCommand(textCommand))
             {
-                cmd.Parameters.AddWithValue("CustomPollerAssignmentID", unAssignment.CustomPollerAssignmentID);
-                cmd.Parameters.AddWithValue("AssignmentName", unAssignment.AssignmentName);
-                cmd.Parameters.AddWithValue("CustomPollerID", unAssignment.CustomPollerID);
-                cmd.Parameters.AddWithValue("NodeID", unAssignment.NodeID);
-                cmd.Parameters.AddWithValue("InterfaceID", unAssignment.InterfaceID);
+                cmd.Parameters.AddWithValue("CustomPollerAssignmentID", customPollerAssignment.CustomPollerAssignmentID);
+                cmd.Parameters.AddWithValue("AssignmentName", customPollerAssignment.AssignmentName);
+                cmd.Parameters.AddWithValue("CustomPollerID", customPollerAssignment.CustomPollerID);
+                cmd.Parameters.AddWithValue("NodeID", customPollerAssignment.NodeID);
+                cmd.Parameters.AddWithValue("InterfaceID", customPollerAssignment.InterfaceID);
 
                 SqlHelper.ExecuteScalar(cmd);
             }
@@ -343,12 +343,12 @@ AND NOT EXISTS
             {
                 using (IDataReader reader = SqlHelper.ExecuteReader(cmd))
                 {
-                    List<int> ret = new List<int>();
+                    List<int> nodeIds = new List<int>();
                     while (reader.Read())
                     {
-                        ret.Add(DatabaseFunctions.GetInt32(reader, 0));
+                        nodeIds.Add(DatabaseFunctions.GetInt32(reader, 0));
                     }
-                    return ret;
+                    return nodeIds;
                 }
             }
         }

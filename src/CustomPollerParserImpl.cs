@@ -174,18 +174,18 @@ namespace ValteMex.NPM.BusinessLayer
 
                 if (i + 2 <= hexValue.Length)
                 {
-                    string idx = hexValue.Substring(i, 2);
+                    string hexPair = hexValue.Substring(i, 2);
 
                     int numVal;
-                    if (int.TryParse(idx, out numVal))
+                    if (int.TryParse(hexPair, out numVal))
                     {
-                        sb.Append(Convert.ToInt32(idx, 16));
+                        sb.Append(Convert.ToInt32(hexPair, 16));
                     }
                     else
                     {
                         try
                         {
-                            sb.Append(Convert.ToInt32(idx, 16));
+                            sb.Append(Convert.ToInt32(hexPair, 16));
                         }
                         catch
                         {
@@ -287,10 +287,10 @@ namespace ValteMex.NPM.BusinessLayer
                     // 600*60/60 = 600 per minute. A zero time span leaves the value unscaled.
                     if (delta.TotalSeconds != 0)
                     {
-                        avg = Convert.ToDouble(avg / delta.TotalSeconds);
+                        avg = avg / delta.TotalSeconds;
                     }
 
-                    return new CustomPollerStatistic(readTime, Convert.ToSingle(avg), current, Convert.ToSingle(change), change.ToString());
+                    return new CustomPollerStatistic(readTime, Convert.ToSingle(avg), current, change, change.ToString());
                 }
                 return new CustomPollerStatistic(readTime, 0f, current);
             }

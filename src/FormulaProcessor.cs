@@ -159,7 +159,7 @@ namespace ValteMex.NPM.BusinessLayer
                         if (isSimpleOIDParameterMissing)
                             continue; // Go to the next poller
 
-                        if (isSingleResult == true)
+                        if (isSingleResult)
                         {
                             SetStatisticsValue(results.CustomPollerAssignmentId, calculationEngine.Evaluate(results.Poller.Formula, new ParameterResolverDelegate(SingularPollerParamResolver)), results.Statistic);
 
@@ -181,14 +181,14 @@ namespace ValteMex.NPM.BusinessLayer
                             {
                                 if (!parameter.StartsWith("${"))
                                 {
-                                    PollerResults temp = parameters[parameter];
+                                    PollerResults parameterResults = parameters[parameter];
 
                                     // Rows are driven by the table parameter with the most rows;
                                     // on a tie, the first one wins. For example, inputs with 3 and
                                     // 5 rows yield 5 output rows.
-                                    if (temp.Poller.SNMPGetType.ToLowerInvariant() == "getsubtree" && (temp.Statistic.Count) > maxRows)
+                                    if (parameterResults.Poller.SNMPGetType.ToLowerInvariant() == "getsubtree" && (parameterResults.Statistic.Count) > maxRows)
                                     {
-                                        maxRows = temp.Statistic.Count;
+                                        maxRows = parameterResults.Statistic.Count;
                                         firstParamWithMostRows = parameter;
                                     }
 
@@ -209,7 +209,7 @@ namespace ValteMex.NPM.BusinessLayer
 
                                                     if (!rowIDToValues[parameter].ContainsKey(stat.RowID.ToString()))
                                                     {
-                                                        rowIDToValues[parameter].Add(stat.RowID.ToString(), ((float?)stat.Total).ToString());
+                                                        rowIDToValues[parameter].Add(stat.RowID.ToString(), stat.Total.ToString());
                                                     }
                                                 }
                                                 else
@@ -221,7 +221,7 @@ namespace ValteMex.NPM.BusinessLayer
 
                                                     if (!rowIDToValues[parameter].ContainsKey(stat.RowID.ToString()))
                                                     {
-                                                        rowIDToValues[parameter].Add(stat.RowID.ToString(), ((float?)stat.RawStatus).ToString());
+                                                        rowIDToValues[parameter].Add(stat.RowID.ToString(), stat.RawStatus.ToString());
                                                     }
                                                 }
                                             }
@@ -299,8 +299,7 @@ namespace ValteMex.NPM.BusinessLayer
             // message, is stored as text only. The timestamp is the current UTC time.
             if (float.TryParse(rowValue, out result))
             {
-                DateTime now = DateTime.Now;
-                statistic = new Common.Models.CustomPollerStatistic(now.ToUniversalTime(), result, rowValue);
+                statistic = new Common.Models.CustomPollerStatistic(DateTime.Now.ToUniversalTime(), result, rowValue);
             }
             else
             {
@@ -450,12 +449,12 @@ namespace ValteMex.NPM.BusinessLayer
         {
             // Call this before ProcessFormulas, so that the node-or-interface branch and the
             // interface used for macros are set.
-            var poller = CustomPollerAssignmentDAL.GetCustomPollerAssignment(assignmentId);
+            var assignment = CustomPollerAssignmentDAL.GetCustomPollerAssignment(assignmentId);
 
             // An InterfaceID of 0 marks a node poller; any other value loads that interface.
-            isNodePoller = (poller.InterfaceID == 0);
+            isNodePoller = (assignment.InterfaceID == 0);
             if (!isNodePoller)
-                iInterface = InterfaceDAL.GetNpmInterface(poller.InterfaceID);
+                iInterface = InterfaceDAL.GetNpmInterface(assignment.InterfaceID);
         }
 
         /// <summary>

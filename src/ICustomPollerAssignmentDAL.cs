@@ -79,8 +79,8 @@ namespace ValteMex.NPM.BusinessLayer
         /// <summary>
         /// Deletes the specified custom poller assignment
         /// </summary>
-        /// <param name="unAssignment"></param>
-        void DeleteAssignment(CustomPollerAssignment unAssignment);
+        /// <param name="customPollerAssignment"></param>
+        void DeleteAssignment(CustomPollerAssignment customPollerAssignment);
 
         /// <summary>
         /// Gets all pollers assigned to the specified node, including node only pollers

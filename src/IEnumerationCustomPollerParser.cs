@@ -19,7 +19,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// <param name="readTime"></param>
         /// <param name="lastValue"></param>
         /// <returns></returns>
-ValteMex.NPM.Common.Models.CustomPollerStatistic ParseValue(Guid customPollerId, SnmpOID currentValue, DateTime readTime, Common.Models.CustomPollerStatistic lastValue);
+CustomPollerStatistic ParseValue(Guid customPollerId, SnmpOID currentValue, DateTime readTime, CustomPollerStatistic lastValue);
     }
 
 }

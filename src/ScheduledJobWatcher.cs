@@ -59,7 +59,7 @@ namespace ValteMex.NPM.BusinessLayer
         /// Both queries keep only enabled pollers on engines whose ServerName equals this machine's
         /// name. A poller interval of 0 or less falls back to the device's StatCollection.
         /// </summary>
-        private string nodeAssignments = string.Format(@"
+        private string nodeAssignmentsQuery = string.Format(@"
 SELECT cpa.CustomPollerAssignmentID AS ID, CASE WHEN cp.PollInterval>0 THEN cp.PollInterval ELSE n.StatCollection END AS PollInterval,  n.[IP_Address], n.[UnManaged], n.[EngineID], n.[Community], n.[SNMPVersion], n.[AgentPort] as [SNMPPort], n.[SNMPV3Username], n.[SNMPV3AuthKey], n.[SNMPV3PrivKey], n.[SNMPV3AuthMethod], n.[SNMPV3PrivMethod] 
 FROM CustomPollerAssignment cpa
 INNER JOIN CustomPollers cp ON (cpa.CustomPollerID=cp.CustomPollerID AND cp.[Enabled]=1 AND cp.NetObjectPrefix='N')
@@ -67,7 +67,7 @@ INNER JOIN Nodes n ON (n.NodeID = cpa.NodeID)
 INNER JOIN Engines e ON (n.EngineID = e.EngineID)
 WHERE e.ServerName='{0}'", Environment.MachineName);
 
-        private string interfaceAssignments = string.Format(@"
+        private string interfaceAssignmentsQuery = string.Format(@"
 SELECT cpa.CustomPollerAssignmentID AS ID, CASE WHEN cp.PollInterval>0 THEN cp.PollInterval ELSE i.StatCollection END AS PollInterval, i.[InterfaceIndex], i.[UnManaged], n.[UnManaged] as NodeUnManaged, n.[IP_Address], n.[EngineID], n.[Community], n.[SNMPVersion], n.[AgentPort] as [SNMPPort], n.[SNMPV3Username], n.[SNMPV3AuthKey], n.[SNMPV3PrivKey], n.[SNMPV3AuthMethod], n.[SNMPV3PrivMethod]  
 FROM CustomPollerAssignment cpa
 INNER JOIN CustomPollers cp ON (cpa.CustomPollerID=cp.CustomPollerID AND cp.[Enabled]=1 AND cp.NetObjectPrefix='I')
@@ -93,16 +93,16 @@ WHERE e.ServerName='{0}'", Environment.MachineName);
             // integer, or construction throws.
             int nodeAndInterfacePollInterval = int.Parse(ConfigurationManager.AppSettings["DevicePollerChangeWatch"]);
             this.nodeChange = new QueryChangeNotifier();
-            this.nodeChange.SqlQuery = this.nodeAssignments;
+            this.nodeChange.SqlQuery = this.nodeAssignmentsQuery;
             this.nodeChange.PollingInterval = TimeSpan.FromMinutes(nodeAndInterfacePollInterval);
             this.nodeChange.FireEventsAsynchronously = true;
             this.nodeChange.OnQueryChanged += OnNodeQueryChanged;
 
             this.interfaceChange = new QueryChangeNotifier();
-            this.interfaceChange.SqlQuery = this.interfaceAssignments;
+            this.interfaceChange.SqlQuery = this.interfaceAssignmentsQuery;
             this.interfaceChange.PollingInterval = TimeSpan.FromMinutes(nodeAndInterfacePollInterval);
             this.interfaceChange.FireEventsAsynchronously = true;
-            this.interfaceChange.OnQueryChanged += OnQueryinterfaceChanged;
+            this.interfaceChange.OnQueryChanged += OnInterfaceQueryChanged;
         }
 
         public void Start()
@@ -163,7 +163,7 @@ WHERE e.ServerName='{0}'", Environment.MachineName);
             }
         }
 
-        private void OnQueryinterfaceChanged(
+        private void OnInterfaceQueryChanged(
             object sender,
             QueryChangedEventArgs e)
         {
@@ -233,9 +233,9 @@ WHERE e.ServerName='{0}'", Environment.MachineName);
         /// The new jobs are created before the old ones are deleted, so a failure while building
         /// jobs leaves the existing schedule in place.
         /// </summary>
-        private void ProcessNodeJobs(Node node, CustomPollerAssignments assigments, CustomPollers allCustomPollers, bool executeImmediately)
+        private void ProcessNodeJobs(Node node, CustomPollerAssignments assignments, CustomPollers allCustomPollers, bool executeImmediately)
         {
-            List<ScheduledJob> scheduledJobs = this.SnmpJobFactory.CreateSnmpJobsForNode(node, assigments, allCustomPollers);
+            List<ScheduledJob> scheduledJobs = this.SnmpJobFactory.CreateSnmpJobsForNode(node, assignments, allCustomPollers);
             
             this.SnmpJobFactory.DeleteScheduledJobsForNode(node.Id);
 

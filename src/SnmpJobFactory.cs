@@ -216,15 +216,15 @@ namespace ValteMex.NPM.BusinessLayer
 
             // Takes the first plugin registered by the module and throws if the module registers
             // none.
-            var npmDiscoveryModuleInfo = modInfo.DiscoveryPlugins[0];
+            var npmDiscoveryPluginInfo = modInfo.DiscoveryPlugins[0];
             var description = new DiscoveryJobDescription
                             {
                                 IPAddress = node.IpAddress,
                                 SNMPPort = node.SNMPPort,
                                 SNMPVersion = node.SNMPVersion,
                                 SNMPTimeout = timeOut,
-                                NPMPluginAssemblyName = NPMDiscoveryService.GetFullPathToModuleDiscoveryAssembly(npmDiscoveryModuleInfo),
-                                NPMPluginTypeName = NPMDiscoveryService.GetLiteDiscoveryPluginName(npmDiscoveryModuleInfo),
+                                NPMPluginAssemblyName = NPMDiscoveryService.GetFullPathToModuleDiscoveryAssembly(npmDiscoveryPluginInfo),
+                                NPMPluginTypeName = NPMDiscoveryService.GetLiteDiscoveryPluginName(npmDiscoveryPluginInfo),
                                 SysObjectId = node.SysObjectID,
                                 DoFullDiscovery = doFullDiscovery
                             };
