@@ -64,7 +64,7 @@ namespace ValteMex.NPM.BusinessLayer.Tests
     }
 
     /// <summary>
-    /// J16: SNMPValidate.ValidateSNMP against a real agent.
+    /// SNMPValidate.ValidateSNMP against a real agent.
     /// </summary>
     public class SnmpValidateTests : IClassFixture<SnmpAgentFixture>
     {
